@@ -38,7 +38,7 @@ namespace GARDELIX.SessionMethods
                 // An unknown alias leaves the default value, which is caught below only if that
                 // default is UNKNOWN.
                 CryptoRegistry.Aliases.TryGetValue(type, out cryptoProviderType);
-                if (CryptoProviderType.UNKNOWN == cryptoProviderType)
+                if (CryptoProviderType.Unknown == cryptoProviderType)
                 {
                     throw new GARDELIXException("Неизвестный крипто провайдер", "UNKNOWN_CRYPTO_PROVIDER");
                 }

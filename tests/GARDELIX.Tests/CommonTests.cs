@@ -1,0 +1,130 @@
+using System;
+using System.Text;
+using GARDELIX.CryptoProviders.Common;
+using GARDELIX.Passwords;
+using Xunit;
+
+namespace GARDELIX.Tests
+{
+    public class CommonTests
+    {
+        [Fact]
+        public void CSRDataReadsTheRequestTemplate()
+        {
+            CSRData csr = new CSRData(Samples.CsrXml());
+
+            Assert.Equal(new[] { "2.5.4.6", "2.5.4.10", "2.5.4.3", "1.2.643.3.131.1.1" }, csr.distinguishedName.Keys);
+            Assert.Equal("Организация", csr.Organization);
+            Assert.Equal(new[] { BasicKeyUsages.digitalSignature, BasicKeyUsages.nonRepudiation }, csr.basicKeyUsage.usages);
+            Assert.True(csr.basicKeyUsage.critical);
+            Assert.Equal(new[] { "1.3.6.1.5.5.7.3.2", "1.3.6.1.5.5.7.3.4" }, csr.extendedKeyUsage.usages);
+            Assert.False(csr.extendedKeyUsage.critical);
+            Assert.Equal(new[] { "1.2.643.100.113.1" }, csr.certificatePolicies.policies);
+            Assert.True(csr.basicConstraints.critical);
+            Assert.False(csr.basicConstraints.ca);
+            Assert.Equal("1.2.643.7.1.2.1.2.1", csr.keyParametersId);
+            Assert.Equal("1.2.643.7.1.1.3.3", csr.signatureAlgorithmId);
+        }
+
+        [Fact]
+        public void CSRDataRefusesATemplateWithoutASection()
+        {
+            Assert.Throws<NullReferenceException>(() => new CSRData(Samples.CsrXml().Replace("<BasicConstraints ca='false' critical='true'/>", "")));
+            Assert.Throws<NullReferenceException>(() => new CSRData(Samples.CsrXml().Replace("SignAlgorithm", "Other")));
+        }
+
+        [Fact]
+        public void UtilsConvertsPemAndFingerprints()
+        {
+            byte[] certificate = Convert.FromBase64String(Samples.Certificate);
+            string pem = Utils.der2pem(certificate, "CERTIFICATE", 64);
+
+            Assert.StartsWith("-----BEGIN CERTIFICATE-----\nMIIE4jCCBEygAwIBAgIJAQECAR8BCQGRMAwGCCqFAwcBAQMDBQAwgccxCzAJBgNVBAYT\n", pem);
+            Assert.EndsWith("\n-----END CERTIFICATE-----\n", pem);
+            Assert.Equal(certificate, Utils.pem2der("garbage\r\n" + pem.Replace("\n", "\r\n"), "CERTIFICATE"));
+            Assert.Throws<FormatException>(() => Utils.pem2der(pem, "CERTIFICATE REQUEST"));
+            Assert.Equal(Samples.CertificateId, Utils.Fingerprint(certificate));
+            Assert.Equal(Samples.RequestId, Utils.Fingerprint(Utils.Base64Decode(Samples.Request)));
+            Assert.Null(Utils.Base64Decode(null));
+            Assert.Equal("01...89", Utils.TruncateSting("0123456789", 2, 2));
+            Assert.Null(Utils.TruncateSting(null, 2, 2));
+        }
+
+        [Fact]
+        public void UtilsEncodesOidsAsInTheCertificate()
+        {
+            byte[] certificate = Convert.FromBase64String(Samples.Certificate);
+            // The signature algorithm 1.2.643.7.1.1.3.3 and the key algorithm 1.2.643.7.1.1.1.1.
+            Assert.True(KPMatch.indexOf(certificate, Utils.oid2bytes("1.2.643.7.1.1.3.3", true)) > 0);
+            Assert.True(KPMatch.indexOf(certificate, Utils.oid2bytes("1.2.643.7.1.1.1.1", true)) > 0);
+            Assert.Equal(new byte[] { 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x09, 0x01 }, Utils.oid2bytes("1.2.840.113549.1.9.1", false));
+            Assert.Equal("06:06:2A:85:03:64:71:01", Utils.oid2der("1.2.643.100.113.1", true));
+            Assert.Equal("2A:85:03:02:02:23:01", Utils.oid2der("1.2.643.2.2.35.1", false));
+        }
+
+        [Fact]
+        public void KPMatchFindsTheFirstMatchFromAnOffset()
+        {
+            byte[] data = Encoding.ASCII.GetBytes("ABABABC -----BEGIN X-----BEGIN");
+            byte[] begin = Encoding.ASCII.GetBytes("-----BEGIN");
+
+            Assert.Equal(2, KPMatch.indexOf(data, Encoding.ASCII.GetBytes("ABABC")));
+            Assert.Equal(8, KPMatch.indexOf(data, begin));
+            Assert.Equal(21, KPMatch.indexOf(data, begin, 9));
+            Assert.Equal(-1, KPMatch.indexOf(data, Encoding.ASCII.GetBytes("ABD")));
+            Assert.Equal(-1, KPMatch.indexOf(new byte[0], begin));
+        }
+
+        private static MaskedBuffer Buffer(string text)
+        {
+            MaskedBuffer buffer = new MaskedBuffer();
+            foreach (char c in text)
+            {
+                buffer.Append((byte)c);
+            }
+            return buffer;
+        }
+
+        [Fact]
+        public void MaskedBufferKeepsTheTypedText()
+        {
+            MaskedBuffer buffer = Buffer(new string('x', 300) + "secret");
+            buffer.Remove(3);
+            Assert.Equal(303, buffer.Length());
+            Assert.EndsWith("xsec", buffer.CopyText());
+
+            MaskedBuffer copy = buffer.Copy();
+            Assert.True(copy.Compare(buffer));
+            copy.Append((byte)'!');
+            Assert.False(copy.Compare(buffer));
+            Assert.False(Buffer("abc").Compare(Buffer("abd")));
+
+            MaskedBuffer part = new MaskedBuffer();
+            part.Append(Buffer("12345"), 3);
+            Assert.Equal("123", part.CopyText());
+
+            Assert.Throws<Exception>(() => part.Remove(4));
+            part.Remove();
+            Assert.True(part.isEmpty);
+        }
+
+        [Fact]
+        public void PasswordCacheKeepsTheSamePasswordAndEvictsAnother()
+        {
+            PasswordCache cache = new PasswordCache();
+            cache.StorePassword("u1", Buffer("one"));
+            MaskedBuffer stored = cache.GetPassword("u1");
+            Assert.Equal("one", stored.CopyText());
+
+            cache.StorePassword("u1", Buffer("one"));
+            Assert.Same(stored, cache.GetPassword("u1"));
+
+            cache.StorePassword("u1", Buffer("two"));
+            Assert.Equal("two", cache.GetPassword("u1").CopyText());
+
+            cache.Evict("u1");
+            Assert.Null(cache.GetPassword("u1"));
+            Assert.Null(cache.GetPassword("u2"));
+        }
+    }
+}
