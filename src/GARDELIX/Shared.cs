@@ -259,7 +259,7 @@ namespace GARDELIX {
         static bool ECDSAVerify(byte[] key, byte[] signature, byte[] data) {
             EllipticCurve.PublicKey publicKey = EllipticCurve.PublicKey.fromDer(key);
             EllipticCurve.Signature sign = EllipticCurve.Signature.fromDer(signature);
-            return EllipticCurve.Ecdsa.verify(data, sign, publicKey);
+            return EllipticCurve.Ecdsa.verify(Encoding.ASCII.GetString(data), sign, publicKey);
         }
 
         /// <summary>

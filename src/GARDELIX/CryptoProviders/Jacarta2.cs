@@ -10,7 +10,8 @@ using GARDELIX.Passwords;
 using GARDELIX.Tokens;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Attribute = Net.Pkcs11Interop.HighLevelAPI.ObjectAttribute;
+using Attribute = Net.Pkcs11Interop.HighLevelAPI80.ObjectAttribute;
+using Mechanism = Net.Pkcs11Interop.HighLevelAPI80.Mechanism;
 
 namespace GARDELIX.CryptoProviders
 {
@@ -311,8 +312,9 @@ namespace GARDELIX.CryptoProviders
         public void StoreCertificate(CryptoContext context, byte[] certificate)
         {
             Session(context.Container.Serial);
-            // This provider writes the certificate only to the token.
+            // Writes to the token, then records the certificate in the token's metadata.
             Token.StoreCertificate(context, certificate);
+            ptoken.StoreCertificate(context.Container.UserId, certificate);
         }
 
         /// <summary>

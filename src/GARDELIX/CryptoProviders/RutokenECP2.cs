@@ -10,7 +10,8 @@ using GARDELIX.Passwords;
 using GARDELIX.Tokens;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Attribute = Net.Pkcs11Interop.HighLevelAPI.ObjectAttribute;
+using Attribute = Net.Pkcs11Interop.HighLevelAPI80.ObjectAttribute;
+using Mechanism = Net.Pkcs11Interop.HighLevelAPI80.Mechanism;
 
 namespace GARDELIX.CryptoProviders
 {

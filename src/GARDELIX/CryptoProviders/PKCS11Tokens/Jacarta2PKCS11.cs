@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Attribute = Net.Pkcs11Interop.HighLevelAPI.ObjectAttribute;
+using Attribute = Net.Pkcs11Interop.HighLevelAPI80.ObjectAttribute;
+using Slot = Net.Pkcs11Interop.HighLevelAPI.ISlot;
+using SlotInfo = Net.Pkcs11Interop.HighLevelAPI.ISlotInfo;
 using GARDELIX.CryptoProviders.Common;
 
 
