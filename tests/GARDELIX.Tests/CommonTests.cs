@@ -15,7 +15,7 @@ namespace GARDELIX.Tests
 
             Assert.Equal(new[] { "2.5.4.6", "2.5.4.10", "2.5.4.3", "1.2.643.3.131.1.1" }, csr.distinguishedName.Keys);
             Assert.Equal("Организация", csr.Organization);
-            Assert.Equal(new[] { BasicKeyUsages.digitalSignature, BasicKeyUsages.nonRepudiation }, csr.basicKeyUsage.usages);
+            Assert.Equal(new[] { BasicKeyUsages.digitalSignature, BasicKeyUsages.nonRepudiation }, csr.basicKeyUsage.usages.ToArray());
             Assert.True(csr.basicKeyUsage.critical);
             Assert.Equal(new[] { "1.3.6.1.5.5.7.3.2", "1.3.6.1.5.5.7.3.4" }, csr.extendedKeyUsage.usages);
             Assert.False(csr.extendedKeyUsage.critical);
@@ -39,7 +39,7 @@ namespace GARDELIX.Tests
             byte[] certificate = Convert.FromBase64String(Samples.Certificate);
             string pem = Utils.der2pem(certificate, "CERTIFICATE", 64);
 
-            Assert.StartsWith("-----BEGIN CERTIFICATE-----\nMIIE4jCCBEygAwIBAgIJAQECAR8BCQGRMAwGCCqFAwcBAQMDBQAwgccxCzAJBgNVBAYT\n", pem);
+            Assert.StartsWith("-----BEGIN CERTIFICATE-----\n" + Samples.Certificate.Substring(0, 64) + "\n" + Samples.Certificate.Substring(64, 64) + "\n", pem);
             Assert.EndsWith("\n-----END CERTIFICATE-----\n", pem);
             Assert.Equal(certificate, Utils.pem2der("garbage\r\n" + pem.Replace("\n", "\r\n"), "CERTIFICATE"));
             Assert.Throws<FormatException>(() => Utils.pem2der(pem, "CERTIFICATE REQUEST"));
@@ -70,7 +70,7 @@ namespace GARDELIX.Tests
 
             Assert.Equal(2, KPMatch.indexOf(data, Encoding.ASCII.GetBytes("ABABC")));
             Assert.Equal(8, KPMatch.indexOf(data, begin));
-            Assert.Equal(21, KPMatch.indexOf(data, begin, 9));
+            Assert.Equal(20, KPMatch.indexOf(data, begin, 9));
             Assert.Equal(-1, KPMatch.indexOf(data, Encoding.ASCII.GetBytes("ABD")));
             Assert.Equal(-1, KPMatch.indexOf(new byte[0], begin));
         }

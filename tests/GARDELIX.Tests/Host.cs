@@ -173,7 +173,39 @@ namespace GARDELIX.Tests
             return dir;
         }
 
-        public static string Run(string file, string args, string stdin = null)
+        /// <summary>
+        /// Answers the folder chooser window of the shell32 stand-in (zenity) as a user types: the
+        /// path and Return, or Escape for a null path.
+        /// </summary>
+        public static Task Folder(string path)
+        {
+            return Task.Run(() =>
+            {
+                string window = Run("timeout", "60 xdotool search --sync --classname zenity").Split('\n')[0];
+                Thread.Sleep(1000);
+                Run("xdotool", "windowfocus --sync " + window);
+                if (path == null)
+                {
+                    Run("xdotool", "key Escape");
+                }
+                else
+                {
+                    Run("xdotool", "key ctrl+l");
+                    Run("xdotool", "type --delay 20 \"" + path + "\"");
+                    Thread.Sleep(500);
+                    Run("xdotool", "key Return");
+                }
+                for (int i = 0; i < 100 && Run("xdotool", "search --classname zenity", check: false) != null; i++)
+                {
+                    Thread.Sleep(100);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Runs a program and returns its output; with check false a failed run gives null.
+        /// </summary>
+        public static string Run(string file, string args, string stdin = null, bool check = true)
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args)
             {
@@ -192,8 +224,8 @@ namespace GARDELIX.Tests
                 string output = p.StandardOutput.ReadToEnd();
                 string error = p.StandardError.ReadToEnd();
                 p.WaitForExit();
-                Assert.True(p.ExitCode == 0, file + " " + args + ": " + error + output);
-                return output;
+                Assert.True(p.ExitCode == 0 || !check, file + " " + args + ": " + error + output);
+                return p.ExitCode == 0 ? output : null;
             }
         }
     }

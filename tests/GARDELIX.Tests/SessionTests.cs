@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text;
 using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.Data;
@@ -96,6 +97,32 @@ namespace GARDELIX.Tests
             Assert.Equal(Samples.CertificateId, (string)key["keyId"]);
             Assert.Equal(new DateTime(2020, 4, 29, 9, 52, 1, DateTimeKind.Utc), ((DateTime)key["notBefore"]).ToUniversalTime());
             Assert.Equal("Организация", CryptoContainer.EnumerateAll().Single(c => c.Id == stored.Id).Organization);
+        }
+
+        [Fact]
+        public void ExchangeFolderWith1CIsChosenAndUsed()
+        {
+            BrowserSession session = Host.Open();
+            var user = new { GARDELIX_USER_ID = "1c-user" };
+            Assert.Null(Host.Call(session, "get-1c-path", user)["data"]["PATH"]);
+            Assert.Equal("Не установлен каталог обмена с 1С", Host.Error(Host.Call(session, "read-1c-file", user)));
+            Assert.Equal("Не установлен каталог обмена с 1С", Host.Error(Host.Call(session, "write-1c-file", new { user.GARDELIX_USER_ID, DATA = "AA==" })));
+
+            var folder = Host.Folder(null);
+            Assert.Equal("Пользователь отказался от выбора каталога", Host.Error(Host.Call(session, "set-1c-path", user)));
+            folder.Wait();
+
+            string dir = Host.TempDir();
+            folder = Host.Folder(dir);
+            Assert.Equal(dir, (string)Host.Call(session, "set-1c-path", user)["data"]["PATH"]);
+            folder.Wait();
+            Assert.Equal(dir, (string)Host.Call(session, "get-1c-path", user)["data"]["PATH"]);
+
+            Host.NoError(Host.Call(session, "write-1c-file", new { user.GARDELIX_USER_ID, DATA = Convert.ToBase64String(new byte[] { 1, 2, 3 }) }));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(dir, "kl_to_1c.txt")));
+            Assert.Equal("", (string)Host.Call(session, "read-1c-file", user)["data"]["DATA"]);
+            File.WriteAllText(Path.Combine(dir, "1c_to_kl.txt"), "от 1С");
+            Assert.Equal("от 1С", Encoding.UTF8.GetString(Convert.FromBase64String((string)Host.Call(session, "read-1c-file", user)["data"]["DATA"])));
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace GARDELIX.Forms
                     WindowsAPI.SetWindowText(hwnd, instance.strTitle);
                     // lpData is the initial directory string, and wParam 1 marks it as a path. The
                     // message is posted, so it is handled after initialization.
-                    WindowsAPI.PostMessage(hwnd, BFFM_SETSELECTIONW, 1, lpData.ToInt32());
+                    WindowsAPI.PostMessage(hwnd, BFFM_SETSELECTIONW, 1, lpData);
                     newWindowDeleg = MessageReceived;
                     IntPtr newWndProc = Marshal.GetFunctionPointerForDelegate(newWindowDeleg);
                     savedWndProc = WindowsAPI.SetWindowLongPtr(hwnd, WindowsAPI.GWL_WNDPROC, newWndProc);
