@@ -64,7 +64,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             // Encoding.ASCII turns every non-ASCII character into '?'. SignData, CheckPassword and
             // ChangePrivateKeyPassword encode the same way, so a given password always yields the
             // same bytes.
-            byte[] bPassword = Encoding.ASCII.GetBytes(password);
+            byte[] bPassword = Encoding.ASCII.GetBytes(password + "\0");
 
             lib.GenerateKeyPair(containerId, bPassword, keyParams, signAlg);
         }
@@ -159,7 +159,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             {
                 X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
                 String password = context.Password.CopyText();
-                byte[] bPassword = Encoding.ASCII.GetBytes(password);
+                byte[] bPassword = Encoding.ASCII.GetBytes(password + "\0");
                 return lib.SignData(context.Container.Serial, bPassword, signerCert.RawData, data);
             }
             catch (Exception e1)
@@ -206,8 +206,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         public void ChangePrivateKeyPassword(CryptoContext context)
         {
-            byte[] oldPass = Encoding.ASCII.GetBytes(context.Password.CopyText());
-            byte[] newPass = Encoding.ASCII.GetBytes(context.NewPassword.CopyText());
+            byte[] oldPass = Encoding.ASCII.GetBytes(context.Password.CopyText() + "\0");
+            byte[] newPass = Encoding.ASCII.GetBytes(context.NewPassword.CopyText() + "\0");
             lib.ChangePassword(context.Container.Serial, oldPass, newPass);
         }
 

@@ -7,7 +7,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 {
     /// <summary>
     /// Thin P/Invoke wrapper over cpro4.dll. String parameters use the default ANSI marshalling,
-    /// and password arrays go across as raw ASCII bytes.
+    /// and password arrays go across as zero-terminated ASCII bytes.
     /// </summary>
     [ComVisible(false)]
     public class CryptoProLib
@@ -109,7 +109,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
             String strPassword = mbKeyPassword.CopyText();
 
-            byte[] bPassword = Encoding.ASCII.GetBytes(strPassword);
+            byte[] bPassword = Encoding.ASCII.GetBytes(strPassword + "\0");
 
             return _checkPassword(containerName, bPassword) != 0;
         }
