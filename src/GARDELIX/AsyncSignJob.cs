@@ -162,6 +162,7 @@ namespace GARDELIX
 
             StreamReader reader = new StreamReader(responseStream);
             string output = reader.ReadToEnd();
+            response.Close();
 
             return output;
         }

@@ -68,7 +68,7 @@ namespace GARDELIX.Tests
         /// </summary>
         public static Task Answer<T>(Action<T> action) where T : Form
         {
-            return Task.Run(() =>
+            return Task.Factory.StartNew(() =>
             {
                 for (int i = 0; i < 300; i++)
                 {
@@ -83,7 +83,7 @@ namespace GARDELIX.Tests
                     Thread.Sleep(100);
                 }
                 throw new TimeoutException("Нет окна " + typeof(T).Name);
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         /// <summary>
@@ -116,14 +116,14 @@ namespace GARDELIX.Tests
         /// </summary>
         public static Task Passwords(params string[] passwords)
         {
-            return Task.Run(() =>
+            return Task.Factory.StartNew(() =>
             {
                 foreach (string password in passwords)
                 {
                     Password(password).Wait();
                     Thread.Sleep(300);
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         /// <summary>
@@ -174,32 +174,28 @@ namespace GARDELIX.Tests
         }
 
         /// <summary>
-        /// Answers the folder chooser window of the shell32 stand-in (zenity) as a user types: the
-        /// path and Return, or Escape for a null path.
+        /// Answers the folder chooser window of the shell32 stand-in (zenity) as a user does:
+        /// Return takes the folder it opened at, Escape cancels.
         /// </summary>
-        public static Task Folder(string path)
+        public static Task Folder(string title, bool accept = true)
         {
-            return Task.Run(() =>
+            string search = "search --onlyvisible --name \"^" + title + "$\"";
+            return Task.Factory.StartNew(() =>
             {
-                string window = Run("timeout", "60 xdotool search --sync --classname zenity").Split('\n')[0];
-                Thread.Sleep(1000);
-                Run("xdotool", "windowfocus --sync " + window);
-                if (path == null)
+                Run("timeout", "60 xdotool " + search.Replace("search", "search --sync"));
+                for (int i = 0; i < 10; i++)
                 {
-                    Run("xdotool", "key Escape");
-                }
-                else
-                {
-                    Run("xdotool", "key ctrl+l");
-                    Run("xdotool", "type --delay 20 \"" + path + "\"");
+                    Thread.Sleep(1000);
+                    string window = Run("xdotool", search, check: false)?.Split('\n')[0];
+                    if (window == null)
+                    {
+                        return;
+                    }
+                    Run("xdotool", "windowfocus --sync " + window, check: false);
                     Thread.Sleep(500);
-                    Run("xdotool", "key Return");
+                    Run("xdotool", accept ? "key Return" : "key Escape", check: false);
                 }
-                for (int i = 0; i < 100 && Run("xdotool", "search --classname zenity", check: false) != null; i++)
-                {
-                    Thread.Sleep(100);
-                }
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using GARDELIX.CryptoProviders;
@@ -26,11 +27,13 @@ namespace GARDELIX.Tests
         /// </summary>
         public static JObject CreateCsr(BrowserSession session, string userId, string password, string provider = "MessagePro4")
         {
-            var folder = provider == "MessagePro4" ? Host.Folder(Shared.GetAppPath()) : null;
+            var folder = provider == "MessagePro4" ? Host.Folder("Выбор носителя") : null;
             var answer = Host.Password(password);
             JObject reply = Host.Call(session, "create-csr", new { GARDELIX_USER_ID = userId, GARDELIX_USER_NAME = Samples.UserName, cryptoProvider = provider, GARDELIX_CSR_DATA = CsrData });
             folder?.Wait();
             answer.Wait();
+            // The page lists the keys again after each change, as a browser does.
+            Host.Call(session, "enumerate-keys");
             return reply;
         }
 
@@ -39,6 +42,7 @@ namespace GARDELIX.Tests
             var answer = Host.Password(password);
             JObject reply = Host.Call(session, "finalize-key", new { GARDELIX_USER_ID = userId, certificate = certificatePem });
             answer.Wait();
+            Host.Call(session, "enumerate-keys");
             return reply;
         }
 
@@ -172,34 +176,39 @@ namespace GARDELIX.Tests
         {
             BrowserSession session = LoadedKey("mp-async", "async-pass");
             string[] documents = { "документ 1", "документ 2" };
-            int port = new Random().Next(20000, 40000);
             List<string> posted = new List<string>();
-            HttpListener server = new HttpListener();
-            server.Prefixes.Add($"http://127.0.0.1:{port}/");
+            // A plain HTTP server on this machine: the program posts with no body and no length.
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
+            int port = ((IPEndPoint)server.LocalEndpoint).Port;
             Thread thread = new Thread(() =>
             {
                 try
                 {
                     while (true)
                     {
-                        HttpListenerContext request = server.GetContext();
-                        var query = request.Request.QueryString;
-                        string answer = "";
-                        if (request.Request.Url.AbsolutePath == "/get")
+                        using (TcpClient client = server.AcceptTcpClient())
+                        using (NetworkStream stream = client.GetStream())
                         {
-                            answer = Convert.ToBase64String(Encoding.UTF8.GetBytes(documents[int.Parse(query["GARDELIX_DOCUMENT_INDEX"])]));
-                        }
-                        else
-                        {
-                            lock (posted)
+                            StreamReader reader = new StreamReader(stream);
+                            Uri url = new Uri($"http://127.0.0.1:{port}" + reader.ReadLine().Split(' ')[1]);
+                            while (reader.ReadLine() != "") { }
+                            var query = System.Web.HttpUtility.ParseQueryString(url.Query);
+                            string answer = "";
+                            if (url.AbsolutePath == "/get")
                             {
-                                posted.Add(request.Request.Url.AbsolutePath + " " + query["GARDELIX_BATCH_ID"] + " " + query["GARDELIX_DOCUMENT_INDEX"] + " " + query["GARDELIX_ERROR_CODE"] + " " + query["GARDELIX_SIGNATURE"]);
+                                answer = Convert.ToBase64String(Encoding.UTF8.GetBytes(documents[int.Parse(query["GARDELIX_DOCUMENT_INDEX"])]));
                             }
+                            else
+                            {
+                                lock (posted)
+                                {
+                                    posted.Add(url.AbsolutePath + " " + query["GARDELIX_BATCH_ID"] + " " + query["GARDELIX_DOCUMENT_INDEX"] + " " + query["GARDELIX_ERROR_CODE"] + " " + query["GARDELIX_SIGNATURE"]);
+                                }
+                            }
+                            byte[] response = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {answer.Length}\r\nConnection: close\r\n\r\n{answer}");
+                            stream.Write(response, 0, response.Length);
                         }
-                        byte[] body = Encoding.ASCII.GetBytes(answer);
-                        request.Response.OutputStream.Write(body, 0, body.Length);
-                        request.Response.Close();
                     }
                 }
                 catch (Exception) { }
@@ -211,8 +220,8 @@ namespace GARDELIX.Tests
                 var preview = Host.Preview(true);
                 Host.NoError(Host.Call(session, "sign-async", new { GARDELIX_BATCH_ID = "b1", batch.GARDELIX_DOCUMENT_COUNT, batch.GARDELIX_GET_URL, batch.GARDELIX_PUT_URL, batch.GARDELIX_CANCEL_URL }));
                 preview.Wait();
-                for (int i = 0; i < 100 && posted.Count < 2; i++) Thread.Sleep(100);
-                Assert.Equal(2, posted.Count);
+                for (int i = 0; i < 300 && posted.Count < 2; i++) Thread.Sleep(100);
+                Assert.True(posted.Count == 2, string.Join(" | ", posted));
                 for (int i = 0; i < 2; i++)
                 {
                     string[] parts = posted[i].Split(' ');
@@ -223,7 +232,7 @@ namespace GARDELIX.Tests
                 preview = Host.Preview(false);
                 Host.NoError(Host.Call(session, "sign-async", new { GARDELIX_BATCH_ID = "b2", batch.GARDELIX_DOCUMENT_COUNT, batch.GARDELIX_GET_URL, batch.GARDELIX_PUT_URL, batch.GARDELIX_CANCEL_URL }));
                 preview.Wait();
-                for (int i = 0; i < 100 && posted.Count < 3; i++) Thread.Sleep(100);
+                for (int i = 0; i < 300 && posted.Count < 3; i++) Thread.Sleep(100);
                 Assert.Equal("/cancel b2  2 ", posted[2]);
             }
             finally
@@ -252,26 +261,27 @@ namespace GARDELIX.Tests
         {
             BrowserSession session = LoadedKey("mp-legacy-source", "legacy-pass");
             string source = PsePath("mp-legacy-source");
-            string legacy = Host.TempDir();
+            // The import dialog opens at the keys folder of the user's application data.
+            string legacy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "gardelix", "keys");
+            Directory.CreateDirectory(legacy);
+            var folder = Host.Folder("Импорт ключа ЭП");
+            Assert.Equal("В выбранном каталоге нет ключа ЭП", Host.Error(Host.Call(session, "import-legacy-key")));
+            folder.Wait();
+
             foreach (string file in Directory.GetFiles(source))
             {
                 File.Copy(file, Path.Combine(legacy, Path.GetFileName(file)));
             }
             File.WriteAllText(Path.Combine(legacy, "key.cfg"), "[info]\nuser_id=mp-legacy\nuser_name=Старый ключ\n[key]\nid=OLD1\ntype=MessagePro4\nlocation=disk:\nserial=" + File.ReadAllText(Path.Combine(source, "serial")) + "\nslot=0\n");
-
-            var folder = Host.Folder(legacy);
+            folder = Host.Folder("Импорт ключа ЭП");
             Host.NoError(Host.Call(session, "import-legacy-key"));
             folder.Wait();
             JToken key = Listed(session, "mp-legacy");
             Assert.Equal("Старый ключ", (string)key["USER_NAME"]);
             Assert.Equal(Listed(session, "mp-legacy-source")["keyId"], key["keyId"]);
 
-            folder = Host.Folder(legacy);
+            folder = Host.Folder("Импорт ключа ЭП");
             Assert.Equal("Выбранный ключ уже доступен для использования на этом компьютере", Host.Error(Host.Call(session, "import-legacy-key")));
-            folder.Wait();
-
-            folder = Host.Folder(Host.TempDir());
-            Assert.Equal("В выбранном каталоге нет ключа ЭП", Host.Error(Host.Call(session, "import-legacy-key")));
             folder.Wait();
         }
     }

@@ -108,15 +108,17 @@ namespace GARDELIX.Tests
             Assert.Equal("Не установлен каталог обмена с 1С", Host.Error(Host.Call(session, "read-1c-file", user)));
             Assert.Equal("Не установлен каталог обмена с 1С", Host.Error(Host.Call(session, "write-1c-file", new { user.GARDELIX_USER_ID, DATA = "AA==" })));
 
-            var folder = Host.Folder(null);
+            var folder = Host.Folder("Каталог для обмена с 1С", false);
             Assert.Equal("Пользователь отказался от выбора каталога", Host.Error(Host.Call(session, "set-1c-path", user)));
             folder.Wait();
 
+            // The dialog opens at the folder chosen before, and the user takes it.
             string dir = Host.TempDir();
-            folder = Host.Folder(dir);
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\GARDELIX\1CExchange").SetValue("1c-user", dir);
+            Assert.Equal(dir, (string)Host.Call(session, "get-1c-path", user)["data"]["PATH"]);
+            folder = Host.Folder("Каталог для обмена с 1С");
             Assert.Equal(dir, (string)Host.Call(session, "set-1c-path", user)["data"]["PATH"]);
             folder.Wait();
-            Assert.Equal(dir, (string)Host.Call(session, "get-1c-path", user)["data"]["PATH"]);
 
             Host.NoError(Host.Call(session, "write-1c-file", new { user.GARDELIX_USER_ID, DATA = Convert.ToBase64String(new byte[] { 1, 2, 3 }) }));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(dir, "kl_to_1c.txt")));

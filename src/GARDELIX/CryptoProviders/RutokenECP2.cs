@@ -56,7 +56,7 @@ namespace GARDELIX.CryptoProviders
             get
             {
                 // This is null when ptoken.Token holds no RutokenECP2PKCS11.
-                return (ptoken.Token as RutokenECP2PKCS11);
+                return (ptoken?.Token as RutokenECP2PKCS11);
             }
         }
 
@@ -391,10 +391,11 @@ namespace GARDELIX.CryptoProviders
         /// </summary>
         public void TokenRemoved()
         {
-            // Throws if ptoken is already null, because ptoken is dereferenced without a check.
+            // Every session calls this for each key of the token: once ptoken is cleared, later calls
+            // do nothing.
             Done();
 
-            this.ptoken.Token = null;
+            this.ptoken?.Token = null;
             // Clearing ptoken makes every later call fail as unplugged until TokenPluggedIn runs
             // again.
             this.ptoken = null;

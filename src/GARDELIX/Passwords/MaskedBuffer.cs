@@ -100,7 +100,8 @@ namespace GARDELIX.Passwords
         }
         protected virtual void Dispose(bool disposing)
         {
-            if (!disposed)
+            // At process exit the random source is gone and the memory goes with the process.
+            if (!disposed && !Environment.HasShutdownStarted)
             {
                 FillRandom(pad, dataSize);
                 Marshal.FreeHGlobal(pad);

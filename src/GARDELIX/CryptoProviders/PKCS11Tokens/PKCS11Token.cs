@@ -260,6 +260,11 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
             };
             attributes.AddRange(GetAdditionalAttributes(certificate));
             hCertificate = session.CreateObject(attributes.ConvertAll<IObjectAttribute>(a => a));
+
+            // The key's container record gets the certificate, as for keys on disk.
+            context.Container.Request = null;
+            context.Container.Certificate = certificate;
+            context.Container.Persist();
         }
 
         /// <summary>
