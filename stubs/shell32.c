@@ -5,6 +5,7 @@
  * and at the end WM_DESTROY, all through the window procedure the program may have subclassed.
  * The zenity window is titled with the text SetWindowTextW gave. A PIDL here is the path in
  * UTF-8 in memory from malloc (ole32.c's CoTaskMemFree frees it). */
+#define _GNU_SOURCE
 #include <iconv.h>
 #include <spawn.h>
 #include <stdint.h>
@@ -101,6 +102,8 @@ void *SHBrowseForFolderW(BROWSEINFOW *bi)
     posix_spawn_file_actions_adddup2(&fa, fd[1], 1);
     posix_spawn_file_actions_addclose(&fa, fd[0]);
     posix_spawn_file_actions_addclose(&fa, fd[1]);
+    /* Like a Windows process, the chooser inherits no other handle of the program's. */
+    posix_spawn_file_actions_addclosefrom_np(&fa, 3);
     status = posix_spawnp(&pid, "zenity", &fa, NULL, argv, environ);
     posix_spawn_file_actions_destroy(&fa);
     close(fd[1]);

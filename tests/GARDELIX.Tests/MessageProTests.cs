@@ -27,7 +27,7 @@ namespace GARDELIX.Tests
         /// </summary>
         public static JObject CreateCsr(BrowserSession session, string userId, string password, string provider = "MessagePro4")
         {
-            var folder = provider == "MessagePro4" ? Host.Folder("Выбор носителя") : null;
+            var folder = provider == "MessagePro4" || provider == "CryptoPro_40" ? Host.Folder("Выбор носителя") : null;
             var answer = Host.Password(password);
             JObject reply = Host.Call(session, "create-csr", new { GARDELIX_USER_ID = userId, GARDELIX_USER_NAME = Samples.UserName, cryptoProvider = provider, GARDELIX_CSR_DATA = CsrData });
             folder?.Wait();
