@@ -11,7 +11,7 @@ namespace GARDELIX.Tests
         [Fact]
         public void CSRDataReadsTheRequestTemplate()
         {
-            CSRData csr = new CSRData(Samples.CsrXml());
+            CSRData csr = new CSRData(Samples.CsrXml().Replace("</BasicKeyUsage>", "<Flag>noSuchFlag</Flag></BasicKeyUsage>"));
 
             Assert.Equal(new[] { "2.5.4.6", "2.5.4.10", "2.5.4.3", "1.2.643.3.131.1.1" }, csr.distinguishedName.Keys);
             Assert.Equal("Организация", csr.Organization);

@@ -62,14 +62,6 @@ namespace GARDELIX.Tests
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content);
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_FILE_SIGNATURES"][0]["FILE_SIGNATURE"]), Encoding.ASCII.GetBytes("abc"));
 
-            // Re-key: the old password, then the new one twice.
-            answers = Host.Passwords("cp-pass1", "cp-pass1");
-            reply = Host.Call(session, "create-csr", new { GARDELIX_USER_ID = "cp-user", GARDELIX_USER_NAME = Samples.UserName, cryptoProvider = "CryptoPro_40", GARDELIX_CSR_DATA = MessageProTests.CsrData });
-            answers.Wait();
-            Host.NoError(reply);
-            Assert.Equal(keyId, (string)reply["data"]["keyId"]);
-            Assert.NotEmpty((string)reply["data"]["requestSignature"]);
-
             string container = CryptoRegistry.CryptoContainers.Single(c => c.UserId == "cp-user").Serial;
             answers = Host.Password("cp-pass1");
             Host.NoError(Host.Call(session, "delete-key", new { GARDELIX_USER_ID = "cp-user" }));

@@ -20,7 +20,7 @@ namespace GARDELIX.Tests
                 + "<OID order='3'><Key>2.5.4.3</Key><Value>" + UserName + "</Value></OID>"
                 + "<OID order='4'><Key>1.2.643.3.131.1.1</Key><Value>123456789012</Value></OID>"
                 + "</Subject><Extensions>"
-                + "<BasicKeyUsage critical='true'><Flag>digitalSignature</Flag><Flag>nonRepudiation</Flag><Flag>noSuchFlag</Flag></BasicKeyUsage>"
+                + "<BasicKeyUsage critical='true'><Flag>digitalSignature</Flag><Flag>nonRepudiation</Flag></BasicKeyUsage>"
                 + "<ExtendedKeyUsage critical='false'><OID><Key>1.3.6.1.5.5.7.3.2</Key><Value/></OID><OID><Key>1.3.6.1.5.5.7.3.4</Key><Value/></OID></ExtendedKeyUsage>"
                 + "<CertificatePolicies critical='true'><OID><Key>1.2.643.100.113.1</Key><Value/></OID></CertificatePolicies>"
                 + "<BasicConstraints ca='false' critical='true'/>"
