@@ -15,18 +15,7 @@
 #include <sys/wait.h>
 #include <unistd.h>
 
-typedef intptr_t (*WNDPROC)(void *hwnd, unsigned msg, uintptr_t w, intptr_t l);
-typedef struct { int left, top, right, bottom; } RECT;
-/* The same layout as in user32.c. */
-typedef struct {
-    WNDPROC proc;
-    intptr_t exstyle;
-    RECT rc;
-    int shown, foreground;
-    uint16_t title[256];
-    int nposted;
-    struct { unsigned msg; uintptr_t w; intptr_t l; } posted[8];
-} WINDOW;
+#include "window.h"
 
 typedef int (*BFFCALLBACK)(void *hwnd, unsigned msg, intptr_t l, intptr_t data);
 typedef struct {

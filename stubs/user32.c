@@ -9,18 +9,7 @@
 #include <stdlib.h>
 #include <string.h>
 
-typedef intptr_t (*WNDPROC)(void *hwnd, unsigned msg, uintptr_t w, intptr_t l);
-typedef struct { int left, top, right, bottom; } RECT;
-/* The same layout as in shell32.c. */
-typedef struct {
-    WNDPROC proc;
-    intptr_t exstyle;
-    RECT rc;
-    int shown, foreground;
-    uint16_t title[256];
-    int nposted;
-    struct { unsigned msg; uintptr_t w; intptr_t l; } posted[8];
-} WINDOW;
+#include "window.h"
 
 #define GWL_WNDPROC (-4)
 #define GWL_EXSTYLE (-20)
