@@ -36,7 +36,7 @@ namespace GARDELIX.SessionMethods
             {
                 var type = getString("cryptoProvider", true);
                 // An unknown alias leaves the default value, which is caught below only if that
-                // default is UNKNOWN.
+                // default is Unknown.
                 CryptoRegistry.Aliases.TryGetValue(type, out cryptoProviderType);
                 if (CryptoProviderType.Unknown == cryptoProviderType)
                 {
