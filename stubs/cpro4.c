@@ -14,6 +14,7 @@
 #include <openssl/pem.h>
 #include <openssl/pkcs12.h>
 #include <openssl/x509v3.h>
+#include <dirent.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -296,11 +297,37 @@ void nmh_store_certificate(const char *name, const unsigned char *cert, int cert
     X509_free(x);
 }
 
+/* The container whose installed certificate is cert, else name: like a CSP, the signer's key is
+ * the one the certificate is bound to. */
+static const char *holder(const char *name, const unsigned char *cert, int certLen, char *found)
+{
+    char p[4096];
+    unsigned char c[16384];
+    struct dirent *e;
+    DIR *d = opendir(cpath(p, "", NULL));
+    while (d && (e = readdir(d)))
+    {
+        FILE *f = e->d_name[0] != '.' ? fopen(cpath(p, e->d_name, "cert.cer"), "rb") : NULL;
+        size_t n = f ? fread(c, 1, sizeof c, f) : 0;
+        if (f)
+            fclose(f);
+        if (n == (size_t)certLen && !memcmp(c, cert, n))
+        {
+            name = strcpy(found, e->d_name);
+            break;
+        }
+    }
+    if (d)
+        closedir(d);
+    return name;
+}
+
 /* A detached CMS signature of the data, with the signer certificate and signing time. */
 void sign_data(const char *name, const char *password, const unsigned char *cert, int certLen,
                const unsigned char *data, int dataLen, unsigned char **sign, int *len)
 {
-    EVP_PKEY *key = load_key(name, password);
+    char found[256];
+    EVP_PKEY *key = load_key(holder(name, cert, certLen, found), password);
     X509 *x = key ? d2i_X509(NULL, &cert, certLen) : NULL;
     BIO *in = BIO_new_mem_buf(data, dataLen);
     CMS_ContentInfo *cms = x ? CMS_sign(x, key, NULL, in, CMS_DETACHED | CMS_BINARY | CMS_NOSMIMECAP) : NULL;

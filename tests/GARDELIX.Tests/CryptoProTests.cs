@@ -35,25 +35,30 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
-        public void KeyJobsRunThroughTheCsp()
+        public void CreateCsrAndFinalizeKeyMakeACspKey()
         {
             BrowserSession session = Host.Open();
-            JObject reply = MessageProTests.CreateCsr(session, "cp-user", "cp-pass1", "CryptoPro_40");
+            JObject reply = MessageProTests.CreateCsr(session, "cp-new", "cp-pass1", "CryptoPro_40");
             Host.NoError(reply);
             string requestPem = (string)reply["data"]["requestPem"];
             Assert.Contains("CN=" + Samples.UserName, TestCA.RequestSubject(requestPem));
 
-            Host.NoError(MessageProTests.Finalize(session, "cp-user", "cp-pass1", TestCA.Issue(requestPem)));
-            string keyId = (string)MessageProTests.Listed(session, "cp-user")["keyId"];
-            Assert.Equal(40, keyId.Length);
+            Host.NoError(MessageProTests.Finalize(session, "cp-new", "cp-pass1", TestCA.Issue(requestPem)));
+            string keyId = (string)MessageProTests.Listed(session, "cp-new")["keyId"];
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             Assert.Contains(store.Certificates.Cast<X509Certificate2>(), c => c.Thumbprint == keyId);
+        }
 
+        [Fact]
+        public void LoadedCspKeySignsContentAndFiles()
+        {
+            BrowserSession session = MessageProTests.LoadedKey("cp-sign", "cp-pass1", "CryptoPro_40");
+            Host.NoError(Host.Call(session, "unload-key"));
             var answers = Host.Passwords("wrong", "cp-pass1");
-            reply = Host.Call(session, "load-key", new { GARDELIX_USER_ID = "cp-user" });
+            JObject reply = Host.Call(session, "load-key", new { GARDELIX_USER_ID = "cp-sign" });
             answers.Wait();
-            Assert.Equal(keyId, (string)reply["data"]["KEY_ID"]);
+            Assert.Equal(MessageProTests.Listed(session, "cp-sign")["keyId"], reply["data"]["KEY_ID"]);
 
             byte[] content = Encoding.UTF8.GetBytes("Документ для КриптоПро");
             var preview = Host.Preview(true);
@@ -61,12 +66,27 @@ namespace GARDELIX.Tests
             preview.Wait();
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content);
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_FILE_SIGNATURES"][0]["FILE_SIGNATURE"]), Encoding.ASCII.GetBytes("abc"));
+        }
 
-            string container = CryptoRegistry.CryptoContainers.Single(c => c.UserId == "cp-user").Serial;
-            answers = Host.Password("cp-pass1");
-            Host.NoError(Host.Call(session, "delete-key", new { GARDELIX_USER_ID = "cp-user" }));
+        [Fact]
+        public void CspKeyIsReKeyedAndDeleted()
+        {
+            BrowserSession session = MessageProTests.LoadedKey("cp-rekey", "cp-pass1", "CryptoPro_40");
+            string keyId = (string)MessageProTests.Listed(session, "cp-rekey")["keyId"];
+
+            // The old password, then the new one; the old key signs the new request.
+            var answers = Host.Passwords("cp-pass1", "cp-pass2");
+            JObject reply = Host.Call(session, "create-csr", new { GARDELIX_USER_ID = "cp-rekey", GARDELIX_USER_NAME = Samples.UserName, cryptoProvider = "CryptoPro_40", GARDELIX_CSR_DATA = MessageProTests.CsrData });
             answers.Wait();
-            Assert.Null(MessageProTests.Listed(session, "cp-user"));
+            Host.NoError(reply);
+            Assert.Equal(keyId, (string)reply["data"]["keyId"]);
+            TestCA.Verify(Convert.FromBase64String((string)reply["data"]["requestSignature"]), Utils.pem2der((string)reply["data"]["requestPem"], "CERTIFICATE REQUEST"));
+
+            string container = CryptoRegistry.CryptoContainers.Single(c => c.UserId == "cp-rekey").Serial;
+            answers = Host.Password("cp-pass2");
+            Host.NoError(Host.Call(session, "delete-key", new { GARDELIX_USER_ID = "cp-rekey" }));
+            answers.Wait();
+            Assert.Null(MessageProTests.Listed(session, "cp-rekey"));
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".gardelix", "cpro", container)));
         }
     }
