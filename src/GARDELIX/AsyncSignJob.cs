@@ -79,7 +79,12 @@ namespace GARDELIX
                 }
                 catch (Exception ex)
                 {
-                    CancelSign(batch, ex.Message);
+                    // A cancel request that fails as well has nobody left to report to.
+                    try
+                    {
+                        CancelSign(batch, ex.Message);
+                    }
+                    catch (Exception) { }
                     return;
                 }
             }

@@ -234,6 +234,14 @@ namespace GARDELIX.Tests
                 preview.Wait();
                 for (int i = 0; i < 300 && posted.Count < 3; i++) Thread.Sleep(100);
                 Assert.Equal("/cancel b2  2 ", posted[2]);
+
+                // Neither the document nor the cancel request reaches the server; the next batch is still handled.
+                Host.NoError(Host.Call(session, "sign-async", new { GARDELIX_BATCH_ID = "b3", batch.GARDELIX_DOCUMENT_COUNT, GARDELIX_GET_URL = "http://127.0.0.1:1/get?", batch.GARDELIX_PUT_URL, GARDELIX_CANCEL_URL = "http://127.0.0.1:1/cancel?" }));
+                preview = Host.Preview(false);
+                Host.NoError(Host.Call(session, "sign-async", new { GARDELIX_BATCH_ID = "b4", batch.GARDELIX_DOCUMENT_COUNT, batch.GARDELIX_GET_URL, batch.GARDELIX_PUT_URL, batch.GARDELIX_CANCEL_URL }));
+                preview.Wait();
+                for (int i = 0; i < 300 && posted.Count < 4; i++) Thread.Sleep(100);
+                Assert.Equal("/cancel b4  2 ", posted[3]);
             }
             finally
             {
