@@ -85,10 +85,10 @@ namespace GARDELIX
                 {
                     var result = ProcessMessage(message);
                     Write(result);
-                    // A reply whose "data" is the string "exit" returns right after it is written,
-                    // without the shutdown steps below.
+                    // A reply whose "data" is the string "exit" ends the loop right after it is
+                    // written, through the same shutdown steps as the end of input.
                     if (result != null && result.TryGetValue("data", out JToken cmd) && cmd is JValue && "exit".Equals(((JValue)cmd).Value<string>()))
-                        return;
+                        break;
                 }
                 catch (Exception ex)
                 {
