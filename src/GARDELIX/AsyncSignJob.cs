@@ -30,7 +30,8 @@ namespace GARDELIX
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             queue = new ConcurrentQueue<DocumentsBatch>();
-            thread = new Thread(Run);
+            // A background thread, so the polling of a session never keeps the process alive.
+            thread = new Thread(Run) { IsBackground = true };
         }
         
         public void Start()
