@@ -85,11 +85,10 @@ namespace GARDELIX.SessionMethods
                 var memory_zip_stream = new MemoryStream(encoded_crl);
                 // The archive is also saved to disk, in a path that ResolveZipPath keeps inside
                 // the current directory.
-                var physical_zip_stream = new FileStream(ResolveZipPath(crl_pair.Name), FileMode.Create, FileAccess.Write);
-                memory_zip_stream.CopyTo(physical_zip_stream);
-                physical_zip_stream.Close();
-                // Reading starts from the current stream position, which CopyTo has left at the
-                // end.
+                using (var physical_zip_stream = new FileStream(ResolveZipPath(crl_pair.Name), FileMode.Create, FileAccess.Write))
+                    memory_zip_stream.CopyTo(physical_zip_stream);
+                // CopyTo has left the stream at the end, so it is rewound before reading.
+                memory_zip_stream.Position = 0;
                 var zip = ZipFile.Read(memory_zip_stream);
                 // Only the first archive entry is used.
                 var entry = zip.Entries.First();
