@@ -130,13 +130,13 @@ namespace GARDELIX {
 
                 jo.Add("requestId", Container.RequestId);
 
-                // The validity dates are read from Certificate directly, so a container with a
-                // KeyId but no parsable certificate throws here.
+                // The validity dates are read from Certificate directly; a container with a
+                // KeyId but no parsable certificate gets null dates.
                 if (Container.KeyId != null)
                 {
                     jo.Add("keyId", Container.KeyId);
-                    jo.Add("notBefore", Certificate.NotBefore);
-                    jo.Add("notAfter", Certificate.NotAfter);
+                    jo.Add("notBefore", Certificate?.NotBefore);
+                    jo.Add("notAfter", Certificate?.NotAfter);
                 }
 
                 if (Container.UserName == "Неизвестный ключ")

@@ -89,8 +89,16 @@ namespace GARDELIX.Tests
             };
             stored.Persist();
             CryptoRegistry.AddCryptoContainer(CryptoContainer.EnumerateAll().Single(c => c.Id == stored.Id));
+            // A certificate that does not parse: the key is listed with its id and no dates.
+            CryptoContainer broken = new CryptoContainer(CryptoProviderType.CryptoPro_40, "ENUM02", 0) { UserId = "enum-broken", UserName = "x", Certificate = new byte[] { 1, 2, 3 } };
+            broken.Persist();
+            CryptoRegistry.AddCryptoContainer(broken);
 
             JObject reply = Host.Call(Host.Open(), "enumerate-keys");
+            CryptoRegistry.RemoveCryptoContainer(broken);
+            JToken listed = reply["data"]["KEYS"].Single(k => (string)k["USER_ID"] == "enum-broken");
+            Assert.Equal(broken.KeyId, (string)listed["keyId"]);
+            Assert.Equal(JTokenType.Null, listed["notAfter"].Type);
             JToken key = reply["data"]["KEYS"].Single(k => (string)k["USER_ID"] == "enum-user");
             Assert.Equal("Тест Ф Л", (string)key["USER_NAME"]);
             Assert.Equal("Организация", (string)key["ORGANIZATION"]);
