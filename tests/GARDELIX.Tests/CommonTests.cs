@@ -117,7 +117,9 @@ namespace GARDELIX.Tests
             Assert.Equal("one", stored.CopyText());
 
             cache.StorePassword("u1", Buffer("one"));
-            Assert.Same(stored, cache.GetPassword("u1"));
+            // Each reader gets its own copy: disposing it leaves the cached password.
+            stored.Dispose();
+            Assert.Equal("one", cache.GetPassword("u1").CopyText());
 
             cache.StorePassword("u1", Buffer("two"));
             Assert.Equal("two", cache.GetPassword("u1").CopyText());

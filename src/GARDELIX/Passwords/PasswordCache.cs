@@ -25,9 +25,9 @@ namespace GARDELIX.Passwords
                 PasswordCacheEntry entry;
                 if (cache.TryGetValue(UserId, out entry))
                 {
-                    // Returns the entry's own buffer, not a copy. It is null once the entry has
-                    // expired.
-                    return entry.Password;
+                    // Returns a copy taken under the lock, which the caller owns. It is null once
+                    // the entry has expired.
+                    return entry.Password?.Copy();
                 }
                 else return null;
             }
