@@ -108,10 +108,16 @@ namespace GARDELIX.Tests
         {
             BrowserSession session = LoadedKey("mp-rekey", "old-pass");
             string keyId = (string)Listed(session, "mp-rekey")["keyId"];
+            // A token that happens to be plugged in takes nothing of the disk key.
+            string token = TokenTests.Plug("5A0000F1.rutoken");
 
             var answers = Host.Passwords("old-pass", "new-pass");
             JObject reply = Host.Call(session, "create-csr", new { GARDELIX_USER_ID = "mp-rekey", GARDELIX_USER_NAME = Samples.UserName, cryptoProvider = "MessagePro4", GARDELIX_CSR_DATA = CsrData });
             answers.Wait();
+            var tokenKeys = NativeMessagingHost.tokenManager.GetPhysicalToken("5A0000F1").Keys;
+            File.Delete(token);
+            TokenTests.Until(() => NativeMessagingHost.tokenManager.PluggedTokens.Count == 0);
+            Assert.Empty(tokenKeys);
             Host.NoError(reply);
             Assert.Equal(keyId, (string)reply["data"]["keyId"]);
             byte[] request = Utils.pem2der((string)reply["data"]["requestPem"], "CERTIFICATE REQUEST");

@@ -35,7 +35,7 @@ namespace GARDELIX.Tests
             Until(() => NativeMessagingHost.tokenManager.PluggedTokens.Count == 0);
         }
 
-        static void Until(Func<bool> condition)
+        internal static void Until(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++)
             {
@@ -49,9 +49,9 @@ namespace GARDELIX.Tests
         /// <summary>
         /// Plugs the token SERIAL.ext with the given state and waits until TokenManager has it.
         /// </summary>
-        static string Plug(string name, string state = "")
+        internal static string Plug(string name, string state = "")
         {
-            string file = Path.Combine(Dir, name);
+            string file = Path.Combine(Directory.CreateDirectory(Dir).FullName, name);
             File.WriteAllText(file, state);
             Until(() => Plugged(Path.GetFileNameWithoutExtension(name)));
             return file;

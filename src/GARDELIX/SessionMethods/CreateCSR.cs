@@ -63,9 +63,9 @@ namespace GARDELIX.SessionMethods
             var deadLine = now.AddMinutes(30);
             var cryptoProvider = CryptoRegistry.GetInstance(cryptoProviderType);
             bool hardware = cryptoProvider.Info.Hardware;
-            // A token is chosen without asking only when exactly one is plugged in; otherwise the
-            // user picks a device.
-            var token = NativeMessagingHost.tokenManager.PluggedTokens.Count == 1 ? NativeMessagingHost.tokenManager.PluggedTokens[0] : null;
+            // A token is chosen without asking only for a hardware provider and when exactly one
+            // is plugged in; otherwise the user picks a device.
+            var token = hardware && NativeMessagingHost.tokenManager.PluggedTokens.Count == 1 ? NativeMessagingHost.tokenManager.PluggedTokens[0] : null;
             CryptoContainer container;
 
             if (reKey)
