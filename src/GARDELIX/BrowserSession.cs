@@ -78,7 +78,7 @@ namespace GARDELIX
         public void LoadKey(string UserId, DateTime Deadline, bool newKey = false)
         {
             KeyInstance key;
-            keys.TryGetValue(UserId, out key);
+            lock (keysLock) keys.TryGetValue(UserId, out key);
 
             if (key == null)
             {
@@ -172,7 +172,8 @@ namespace GARDELIX
 
         public CryptoProviderType SelectCryptoProvider(string UserId, List<string> lstAllowedCryptoProviderNames)
         {
-            keys.TryGetValue(UserId, out var key);
+            KeyInstance key;
+            lock (keysLock) keys.TryGetValue(UserId, out key);
 
             CryptoProviderType cryptoProviderType;
 
@@ -252,7 +253,8 @@ namespace GARDELIX
 
         public void DeleteKey(string userId)
         {
-            keys.TryGetValue(userId, out var key);
+            KeyInstance key;
+            lock (keysLock) keys.TryGetValue(userId, out key);
 
             if (key == null)
             {
@@ -270,6 +272,9 @@ namespace GARDELIX
             key.CryptoProvider.DeleteKey(key.Context);
 
             CryptoRegistry.RemoveCryptoContainer(key.Container);
+            lock (keysLock) keys.Remove(userId);
+            if (activeKey == key)
+                activeKey = null;
         }
     }
 }

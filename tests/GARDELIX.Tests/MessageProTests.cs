@@ -265,6 +265,8 @@ namespace GARDELIX.Tests
             JObject reply = Host.Call(session, "delete-key", new { GARDELIX_USER_ID = "mp-delete" });
             answer.Wait();
             Host.NoError(reply);
+            Assert.False(BrowserSession.keys.ContainsKey("mp-delete"));
+            Assert.Null(Host.Call(session, "get-loaded-key")["data"]["USER_ID"]);
             Assert.False(Directory.Exists(pse));
             Assert.Null(Listed(session, "mp-delete"));
             Assert.DoesNotContain(CryptoContainer.EnumerateAll(), c => c.UserId == "mp-delete");
