@@ -130,7 +130,10 @@ namespace GARDELIX
         {
             var input = Console.OpenStandardInput();
             Byte[] bytes = new Byte[4];
-            input.Read(bytes, 0, 4);
+            // The header may come in more than one read.
+            int headerRead = 0, count;
+            while (headerRead < 4 && (count = input.Read(bytes, headerRead, 4 - headerRead)) > 0)
+                headerRead += count;
             // The length prefix is read in machine byte order, which is little-endian on Windows,
             // matching Write.
             int lLength = BitConverter.ToInt32(bytes, 0);
