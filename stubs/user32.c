@@ -45,6 +45,11 @@ intptr_t SetWindowLongPtrW(WINDOW *wnd, int index, intptr_t value)
     return old;
 }
 
+intptr_t GetWindowLongPtrW(WINDOW *wnd, int index)
+{
+    return index == GWL_WNDPROC ? (intptr_t)wnd->proc : index == GWL_EXSTYLE ? wnd->exstyle : 0;
+}
+
 intptr_t CallWindowProcW(WNDPROC proc, WINDOW *wnd, unsigned msg, uintptr_t w, intptr_t l)
 {
     return proc(wnd, msg, w, l);

@@ -20,6 +20,7 @@ namespace GARDELIX.Forms
         /// </summary>
         static BrowseForFolderDialog instance;
         static IntPtr hIcon;
+        System.Drawing.Icon icon;
 
         const uint WM_ACTIVATE = 6;
         const uint BFFM_SETSELECTIONW = 1127;
@@ -31,7 +32,7 @@ namespace GARDELIX.Forms
             this.initialDir = initialDir;
             this.strTitle = strTitle;
             this.strText = strText;
-            System.Drawing.Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location);
             hIcon = icon.Handle;
             instance = this;
         }
@@ -55,8 +56,8 @@ namespace GARDELIX.Forms
                     WindowsAPI.MoveWindow(hwnd, posX, posY, rct.Right - rct.Left, rct.Bottom - rct.Top, true);
                     WindowsAPI.SendMessage(hwnd, WindowsAPI.WM_SETICON, WindowsAPI.ICON_SMALL, (int)hIcon);
                     WindowsAPI.SendMessage(hwnd, WindowsAPI.WM_SETICON, WindowsAPI.ICON_BIG, (int)hIcon);
-                    // WS_EX_APPWINDOW gives the dialog its own taskbar button.
-                    WindowsAPI.SetWindowLongPtr(hwnd, WindowsAPI.GWL_EXSTYLE, new IntPtr(WindowsAPI.WS_EX_APPWINDOW));
+                    // WS_EX_APPWINDOW, added to the extended style, gives the dialog its own taskbar button.
+                    WindowsAPI.SetWindowLongPtr(hwnd, WindowsAPI.GWL_EXSTYLE, new IntPtr(WindowsAPI.GetWindowLongPtr(hwnd, WindowsAPI.GWL_EXSTYLE).ToInt64() | WindowsAPI.WS_EX_APPWINDOW));
                     WindowsAPI.BringWindowToFront(hwnd);
                     break;
             }
@@ -122,12 +123,15 @@ namespace GARDELIX.Forms
             hwndDlg = WindowsAPI.SHBrowseForFolderW(ref x);
             Marshal.FreeHGlobal(lParam);
             WindowsAPI.CoTaskMemFree(pidlRoot);
+            // The icon is kept until the dialog is closed, since the window uses its handle.
+            icon.Dispose();
 
             if (hwndDlg != IntPtr.Zero)
             {
                 // MAX_PATH is 260, the buffer size SHGetPathFromIDListW expects.
                 StringBuilder str = new StringBuilder(MAX_PATH);
                 WindowsAPI.SHGetPathFromIDListW(hwndDlg, str);
+                WindowsAPI.CoTaskMemFree(hwndDlg);
                 selectedPath = str.ToString();
                 return DialogResult.OK;
             }
