@@ -159,18 +159,22 @@ namespace GARDELIX
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            Stream responseStream = response.GetResponseStream();
-            if (responseStream == null)
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
-                return null;
+                Stream responseStream = response.GetResponseStream();
+                if (responseStream == null)
+                {
+                    return null;
+                }
+
+                using (StreamReader reader = new StreamReader(responseStream))
+                {
+                    string output = reader.ReadToEnd();
+                    response.Close();
+
+                    return output;
+                }
             }
-
-            StreamReader reader = new StreamReader(responseStream);
-            string output = reader.ReadToEnd();
-            response.Close();
-
-            return output;
         }
 
         public void AddDocumentsBatch(DocumentsBatch batch)

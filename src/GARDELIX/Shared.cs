@@ -178,16 +178,19 @@ namespace GARDELIX {
 
             // Connect blocks until it succeeds or throws, so the wait loop below normally does not
             // run.
-            TcpClient s = new TcpClient();
-            s.Client.Connect(new IPEndPoint(addr, port));
-            while (!s.Connected) {
-                Thread.Sleep(kWaitTime);
+            IPAddress local;
+            NetworkInterface[] allNetworkInterfaces;
+            using (TcpClient s = new TcpClient()) {
+                s.Client.Connect(new IPEndPoint(addr, port));
+                while (!s.Connected) {
+                    Thread.Sleep(kWaitTime);
+                }
+                // The local endpoint must be read before Disconnect, while the socket is still bound.
+                local = ((IPEndPoint)s.Client.LocalEndPoint).Address;
+                s.Client.Disconnect(false);
+                allNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+                s.Close();
             }
-            // The local endpoint must be read before Disconnect, while the socket is still bound.
-            IPAddress local = ((IPEndPoint)s.Client.LocalEndPoint).Address;
-            s.Client.Disconnect(false);
-            NetworkInterface[] allNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-            s.Close();
 
             if ((allNetworkInterfaces != null) && (allNetworkInterfaces.Length > 0)) {
                 foreach (NetworkInterface description in allNetworkInterfaces) {
