@@ -343,7 +343,7 @@ namespace GARDELIX.Passwords
                         IntPtr lptr = GARDELIX.Forms.WindowsAPI.GlobalLock(ptr);
                         p = new MaskedBuffer(lptr);
                         FillRandom(lptr, p.dataLength);
-                        GARDELIX.Forms.WindowsAPI.GlobalUnlock(lptr);
+                        GARDELIX.Forms.WindowsAPI.GlobalUnlock(ptr);
                     }
                 }
                 GARDELIX.Forms.WindowsAPI.CloseClipboard();
