@@ -256,7 +256,7 @@ namespace GARDELIX
       // any form is shown.
       byte[] img = System.IO.File.ReadAllBytes(@"z:\sftp\illustration.jpg");
       // Each attachment gets its own MemoryStream over its own byte array.
-      data.AppendFile("illustration.png", new System.IO.MemoryStream(img));
+      data.AppendFile("illustration.jpg", new System.IO.MemoryStream(img));
       byte[] pdf = System.IO.File.ReadAllBytes(@"z:\sftp\aa.pdf");
       data.AppendFile("aa.pdf", new System.IO.MemoryStream(pdf));
       byte[] word = System.IO.File.ReadAllBytes(@"z:\sftp\bb.docx");
