@@ -41,6 +41,8 @@ namespace GARDELIX.SessionMethods
                 }
                 catch
                 {
+                    // A partly read list is not returned as if it were complete.
+                    result = null;
                     if (throwIfAbsent)
                     {
                         throw new GARDELIXException("Несовместимый тип параметра " + paramName, null);
