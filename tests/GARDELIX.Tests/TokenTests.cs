@@ -194,7 +194,7 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
-        public void JaCartaKeyIsMadeAndSignsUntilTheTokenIsUnplugged()
+        public void JaCartaKeyIsMadeAndSignsUntilTheTokenIsUnpluggedAndWhenItIsBack()
         {
             string file = Plug("3C000001.jacarta");
             JObject reply = MessageProTests.CreateCsr(session, "jc-key", JcPin, "JACARTA2");
@@ -208,10 +208,29 @@ namespace GARDELIX.Tests
             Host.NoError(CallWithPin(session, "load-key", "jc-key", JcPin));
             Signs(session);
 
-            File.Delete(file);
+            File.Move(file, file + ".out");
             Until(() => Host.Call(session, "get-loaded-key")["data"]["USER_ID"] == null);
-            // The JaCarta provider keeps the token it had: the PIN is asked, then the token is missed.
-            Assert.Equal("TOKEN_UNPLUGGED", Host.Code(CallWithPin(session, "load-key", "jc-key", JcPin)));
+            // The provider knows the token is gone and asks for it.
+            var insert = Host.Choose(null);
+            Assert.Equal("Ключевой носитель не подключен к компьютеру", Host.Error(Host.Call(session, "load-key", new { GARDELIX_USER_ID = "jc-key" })));
+            insert.Wait();
+
+            File.Move(file + ".out", file);
+            Until(() => Plugged("3C000001"));
+            Host.NoError(CallWithPin(session, "load-key", "jc-key", JcPin));
+            Signs(session);
+        }
+
+        [Fact]
+        public void JaCartaLeftPluggedMakesAKeyAfterAnotherIsUnplugged()
+        {
+            string first = Plug("3C000002.jacarta");
+            Host.NoError(MessageProTests.CreateCsr(session, "jc-first", JcPin, "JACARTA2"));
+            Plug("3C000003.jacarta");
+            // The removal of the first token's key releases the token the provider held.
+            File.Delete(first);
+            Until(() => !Plugged("3C000002"));
+            Host.NoError(MessageProTests.CreateCsr(session, "jc-second", JcPin, "JACARTA2"));
         }
     }
 }

@@ -22,8 +22,8 @@ namespace GARDELIX.CryptoProviders
     public class Jacarta2 : ICryptoProvider
     {
         /// <summary>
-        /// Set by TokenPluggedIn. Every method that opens a session throws TOKEN_UNPLUGGED while
-        /// this is null.
+        /// Set by TokenPluggedIn and cleared by TokenRemoved. Every method that opens a session
+        /// throws TOKEN_UNPLUGGED while this is null.
         /// </summary>
         PhysicalToken ptoken;
 
@@ -56,9 +56,9 @@ namespace GARDELIX.CryptoProviders
         {
             get
             {
-                // This is null when ptoken.Token holds no Jacarta2PKCS11, for example after
-                // TokenRemoved. Session reports that case as an unplugged token.
-                return (ptoken.Token as Jacarta2PKCS11);
+                // This is null when no token is plugged or ptoken.Token holds no Jacarta2PKCS11.
+                // Session reports that case as an unplugged token.
+                return (ptoken?.Token as Jacarta2PKCS11);
             }
         }
         
@@ -398,13 +398,14 @@ namespace GARDELIX.CryptoProviders
         /// </summary>
         public void TokenRemoved()
         {
-            // Done closes and disposes the token first. This throws if ptoken is null, because
-            // ptoken is dereferenced without a check.
+            // Done closes and disposes the token first. Every session calls this for each key of
+            // the token: once ptoken is cleared, later calls do nothing.
             Done();
 
-            // ptoken itself is kept, so a later plug-in of the same device object does not create
-            // a new token.
-            this.ptoken.Token = null;
+            this.ptoken?.Token = null;
+            // Clearing ptoken makes a later plug-in, even of the same device object, create a new
+            // token.
+            this.ptoken = null;
         }
 
         /// <summary>
