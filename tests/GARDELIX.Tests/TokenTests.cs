@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -231,6 +232,17 @@ namespace GARDELIX.Tests
             File.Delete(first);
             Until(() => !Plugged("3C000002"));
             Host.NoError(MessageProTests.CreateCsr(session, "jc-second", JcPin, "JACARTA2"));
+        }
+
+        [Fact]
+        public void ProvidersWithoutATokenSayItIsUnplugged()
+        {
+            var context = new CryptoContext(new CryptoContainer(CryptoProviderType.JaCarta2, "3C000009", 0));
+            Jacarta2 jacarta = new Jacarta2();
+            jacarta.Done();
+            jacarta.TokenRemoved();
+            Assert.Equal("TOKEN_UNPLUGGED", Assert.Throws<GARDELIXException>(() => jacarta.DeleteKey(context)).Code);
+            Assert.Equal("Токен не подключен", Assert.Throws<GARDELIXException>(() => new RutokenECP2().DeleteKey(context)).Message);
         }
     }
 }

@@ -417,6 +417,9 @@ namespace GARDELIX.CryptoProviders
         /// </summary>
         public void DeleteKey(CryptoContext context)
         {
+            // The private key is deleted too, so a PIN login is required.
+            Session(context.Container.Serial, context.Password);
+
             int slot = context.Container.Slot;
             // Containers without a certificate use the "new" tag. Containers with one use
             // "active".
