@@ -244,5 +244,13 @@ namespace GARDELIX.Tests
             Assert.Equal("TOKEN_UNPLUGGED", Assert.Throws<GARDELIXException>(() => jacarta.DeleteKey(context)).Code);
             Assert.Equal("Токен не подключен", Assert.Throws<GARDELIXException>(() => new RutokenECP2().DeleteKey(context)).Message);
         }
+
+        [Fact]
+        public void OneSerialOfTwoProvidersLeavesTheOtherTokensListed()
+        {
+            File.WriteAllText(Path.Combine(Dir, "5A000005.jacarta"), "");
+            Plug("5A000005.rutoken");
+            Plug("5A000006.rutoken");
+        }
     }
 }

@@ -62,9 +62,11 @@ namespace GARDELIX.Tokens
                     var cryptoInstance = CryptoRegistry.GetInstance(cp.Key);
                     foreach (var serialId in cryptoInstance.Enumerate())
                     {
-                        // Add throws if two providers report the same serial, which aborts the
-                        // whole update.
-                        insertedTokens.Add(serialId, cp.Key);
+                        // A serial that two providers report stays with the first of them.
+                        if (!insertedTokens.ContainsKey(serialId))
+                        {
+                            insertedTokens.Add(serialId, cp.Key);
+                        }
                     }
                 }
             }
