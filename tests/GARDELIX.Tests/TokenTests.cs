@@ -107,7 +107,7 @@ namespace GARDELIX.Tests
         {
             Assert.Equal(new[] { "JaCarta2", "RutokenECP2" }, Host.Call(session, "get-providers")["data"]["GARDELIX_CRYPTO_PROVIDERS"]
                 .Where(p => (bool)p["IS_HARDWARE"]).Select(p => (string)p["PROVIDER_NAME"]).OrderBy(n => n));
-            // Slots 0-2 (all GetFreeSlot offers) hold requests; slot 3 a certificate without metadata.
+            // Slots 0-2 hold requests; slot 3 a certificate without metadata, so no slot is free.
             string json = new JObject(Enumerable.Range(0, 3).Select(i => new JProperty("rt-full-" + i, new JObject { { "u", "Ключ " + i }, { "s", i }, { "r", Samples.Request } }))).ToString();
             MemoryStream deflated = new MemoryStream();
             using (DeflateStream zip = new DeflateStream(deflated, CompressionMode.Compress))
@@ -134,6 +134,11 @@ namespace GARDELIX.Tests
             Assert.Null(MessageProTests.Listed(session, "isFront-5A000001-3"));
             Assert.Equal("Старый ключ", (string)Metadata(file)["rt-legacy"]["u"]);
             Assert.Null(Metadata(file)["isFront-5A000001-3"]);
+
+            // Once the key of slot 3 is deleted, the new key goes there.
+            Host.NoError(CallWithPin(session, "delete-key", "rt-legacy", RtPin));
+            Host.NoError(MessageProTests.CreateCsr(session, "rt-full-3", RtPin, "RT_ECP2"));
+            Assert.Equal(3, (int)Metadata(file)["rt-full-3"]["s"]);
         }
 
         [Fact]

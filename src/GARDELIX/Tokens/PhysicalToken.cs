@@ -177,9 +177,9 @@ namespace GARDELIX.Tokens {
         /// </summary>
         /// <returns>Номер первого свободного слота для ключа. Если свободных слотов нет, возвращает -1.</returns>
         public int GetFreeSlot() {
-            // Range(0, SlotCount - 1) gives slots 0..SlotCount-2: with SlotCount 4 the candidates
-            // are 0, 1 and 2. The lowest free slot is returned.
-            List<int> freeSlots = new List<int>(Enumerable.Range(0, CryptoProvider.Info.SlotCount - 1));
+            // Range(0, SlotCount) gives slots 0..SlotCount-1: with SlotCount 4 the candidates
+            // are 0, 1, 2 and 3. The lowest free slot is returned.
+            List<int> freeSlots = new List<int>(Enumerable.Range(0, CryptoProvider.Info.SlotCount));
             foreach (KeyMetadata meta in tokenMetadata.Values) {
                 freeSlots.Remove(meta.Slot);
             }
