@@ -50,7 +50,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
                 foreach (var slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                 {
                     SlotInfo slotInfo = slot.GetSlotInfo();
-                    string serial = slot.Jacarta2_GetReaderSerial(slotInfo.SlotDescription).ToUpper();
+                    string serial = slot.Jacarta2_GetReaderSerial(slotInfo.SlotDescription)?.ToUpper();
                     if (serial != null)
                     {
                         slots.Add(serial, slot);
