@@ -414,11 +414,12 @@ namespace GARDELIX.CryptoProviders
         /// <returns>список токенов</returns>
         public List<string> Enumerate()
         {
-            // Uses a temporary token object. The slot map it fills is static, so FindSlot in every
-            // instance sees the result.
-            Jacarta2PKCS11 token = new Jacarta2PKCS11();
-
-            return token.Enumerate();
+            // Uses a temporary token object, released afterwards. The slot map it fills is static,
+            // so FindSlot in every instance sees the result.
+            using (Jacarta2PKCS11 token = new Jacarta2PKCS11())
+            {
+                return token.Enumerate();
+            }
         }
 
         /// <summary>

@@ -407,9 +407,10 @@ namespace GARDELIX.CryptoProviders
         /// <returns>список токенов</returns>
         public List<string> Enumerate()
         {
-            RutokenECP2PKCS11 token = new RutokenECP2PKCS11();
-
-            return token.Enumerate();
+            using (RutokenECP2PKCS11 token = new RutokenECP2PKCS11())
+            {
+                return token.Enumerate();
+            }
         }
 
         /// <summary>
