@@ -88,7 +88,7 @@ namespace GARDELIX.Tokens
             // device list.
             IntPtr hInfoSet = SetupDiGetClassDevsW(IntPtr.Zero, usb, IntPtr.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(usb);
-            if (hInfoSet == IntPtr.Zero)
+            if (hInfoSet == IntPtr.Zero || hInfoSet == new IntPtr(-1))
                 return devices;
 
             try {
