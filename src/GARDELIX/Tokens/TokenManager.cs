@@ -127,13 +127,14 @@ namespace GARDELIX.Tokens
         }
 
         /// <summary>
-        /// Duplicates and null are ignored, so each listener gets one event per change.
+        /// Duplicates and null are ignored, so each listener gets one event per change. The list is
+        /// replaced rather than changed, so the monitor thread can go through it meanwhile.
         /// </summary>
         public void AddTokenEventListener(ITokenEvent listener)
         {
             if (listener != null && !tokenEventReceivers.Contains(listener))
             {
-                tokenEventReceivers.Add(listener);
+                tokenEventReceivers = new List<ITokenEvent>(tokenEventReceivers) { listener };
             }
         }
 
@@ -141,7 +142,7 @@ namespace GARDELIX.Tokens
         {
             if (listener != null && tokenEventReceivers.Contains(listener))
             {
-                tokenEventReceivers.Remove(listener);
+                tokenEventReceivers = tokenEventReceivers.Where(l => l != listener).ToList();
             }
         }
 
