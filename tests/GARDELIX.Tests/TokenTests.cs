@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -106,7 +107,7 @@ namespace GARDELIX.Tests
         {
             Assert.Equal(new[] { "JaCarta2", "RutokenECP2" }, Host.Call(session, "get-providers")["data"]["GARDELIX_CRYPTO_PROVIDERS"]
                 .Where(p => (bool)p["IS_HARDWARE"]).Select(p => (string)p["PROVIDER_NAME"]).OrderBy(n => n));
-            // Slots 0-2 (all GetFreeSlot offers) hold requests; slot 3 a certificate without metadata.
+            // Slots 0-2 hold requests; slot 3 a certificate without metadata, so no slot is free.
             string json = new JObject(Enumerable.Range(0, 3).Select(i => new JProperty("rt-full-" + i, new JObject { { "u", "Ключ " + i }, { "s", i }, { "r", Samples.Request } }))).ToString();
             MemoryStream deflated = new MemoryStream();
             using (DeflateStream zip = new DeflateStream(deflated, CompressionMode.Compress))
@@ -133,6 +134,11 @@ namespace GARDELIX.Tests
             Assert.Null(MessageProTests.Listed(session, "isFront-5A000001-3"));
             Assert.Equal("Старый ключ", (string)Metadata(file)["rt-legacy"]["u"]);
             Assert.Null(Metadata(file)["isFront-5A000001-3"]);
+
+            // Once the key of slot 3 is deleted, the new key goes there.
+            Host.NoError(CallWithPin(session, "delete-key", "rt-legacy", RtPin));
+            Host.NoError(MessageProTests.CreateCsr(session, "rt-full-3", RtPin, "RT_ECP2"));
+            Assert.Equal(3, (int)Metadata(file)["rt-full-3"]["s"]);
         }
 
         [Fact]
@@ -194,7 +200,7 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
-        public void JaCartaKeyIsMadeAndSignsUntilTheTokenIsUnplugged()
+        public void JaCartaKeyIsMadeAndSignsUntilTheTokenIsUnpluggedAndWhenItIsBack()
         {
             string file = Plug("3C000001.jacarta");
             JObject reply = MessageProTests.CreateCsr(session, "jc-key", JcPin, "JACARTA2");
@@ -208,10 +214,48 @@ namespace GARDELIX.Tests
             Host.NoError(CallWithPin(session, "load-key", "jc-key", JcPin));
             Signs(session);
 
-            File.Delete(file);
+            File.Move(file, file + ".out");
             Until(() => Host.Call(session, "get-loaded-key")["data"]["USER_ID"] == null);
-            // The JaCarta provider keeps the token it had: the PIN is asked, then the token is missed.
-            Assert.Equal("TOKEN_UNPLUGGED", Host.Code(CallWithPin(session, "load-key", "jc-key", JcPin)));
+            // The provider knows the token is gone and asks for it.
+            var insert = Host.Choose(null);
+            Assert.Equal("Ключевой носитель не подключен к компьютеру", Host.Error(Host.Call(session, "load-key", new { GARDELIX_USER_ID = "jc-key" })));
+            insert.Wait();
+
+            File.Move(file + ".out", file);
+            Until(() => Plugged("3C000001"));
+            Host.NoError(CallWithPin(session, "load-key", "jc-key", JcPin));
+            Signs(session);
+        }
+
+        [Fact]
+        public void JaCartaLeftPluggedMakesAKeyAfterAnotherIsUnplugged()
+        {
+            string first = Plug("3C000002.jacarta");
+            Host.NoError(MessageProTests.CreateCsr(session, "jc-first", JcPin, "JACARTA2"));
+            Plug("3C000003.jacarta");
+            // The removal of the first token's key releases the token the provider held.
+            File.Delete(first);
+            Until(() => !Plugged("3C000002"));
+            Host.NoError(MessageProTests.CreateCsr(session, "jc-second", JcPin, "JACARTA2"));
+        }
+
+        [Fact]
+        public void ProvidersWithoutATokenSayItIsUnplugged()
+        {
+            var context = new CryptoContext(new CryptoContainer(CryptoProviderType.JaCarta2, "3C000009", 0));
+            Jacarta2 jacarta = new Jacarta2();
+            jacarta.Done();
+            jacarta.TokenRemoved();
+            Assert.Equal("TOKEN_UNPLUGGED", Assert.Throws<GARDELIXException>(() => jacarta.DeleteKey(context)).Code);
+            Assert.Equal("Токен не подключен", Assert.Throws<GARDELIXException>(() => new RutokenECP2().DeleteKey(context)).Message);
+        }
+
+        [Fact]
+        public void OneSerialOfTwoProvidersLeavesTheOtherTokensListed()
+        {
+            File.WriteAllText(Path.Combine(Dir, "5A000005.jacarta"), "");
+            Plug("5A000005.rutoken");
+            Plug("5A000006.rutoken");
         }
     }
 }

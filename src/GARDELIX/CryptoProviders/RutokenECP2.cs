@@ -407,9 +407,10 @@ namespace GARDELIX.CryptoProviders
         /// <returns>список токенов</returns>
         public List<string> Enumerate()
         {
-            RutokenECP2PKCS11 token = new RutokenECP2PKCS11();
-
-            return token.Enumerate();
+            using (RutokenECP2PKCS11 token = new RutokenECP2PKCS11())
+            {
+                return token.Enumerate();
+            }
         }
 
         /// <summary>
@@ -417,6 +418,9 @@ namespace GARDELIX.CryptoProviders
         /// </summary>
         public void DeleteKey(CryptoContext context)
         {
+            // The private key is deleted too, so a PIN login is required.
+            Session(context.Container.Serial, context.Password);
+
             int slot = context.Container.Slot;
             // Containers without a certificate use the "new" tag. Containers with one use
             // "active".

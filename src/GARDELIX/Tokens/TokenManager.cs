@@ -62,9 +62,11 @@ namespace GARDELIX.Tokens
                     var cryptoInstance = CryptoRegistry.GetInstance(cp.Key);
                     foreach (var serialId in cryptoInstance.Enumerate())
                     {
-                        // Add throws if two providers report the same serial, which aborts the
-                        // whole update.
-                        insertedTokens.Add(serialId, cp.Key);
+                        // A serial that two providers report stays with the first of them.
+                        if (!insertedTokens.ContainsKey(serialId))
+                        {
+                            insertedTokens.Add(serialId, cp.Key);
+                        }
                     }
                 }
             }
@@ -125,13 +127,14 @@ namespace GARDELIX.Tokens
         }
 
         /// <summary>
-        /// Duplicates and null are ignored, so each listener gets one event per change.
+        /// Duplicates and null are ignored, so each listener gets one event per change. The list is
+        /// replaced rather than changed, so the monitor thread can go through it meanwhile.
         /// </summary>
         public void AddTokenEventListener(ITokenEvent listener)
         {
             if (listener != null && !tokenEventReceivers.Contains(listener))
             {
-                tokenEventReceivers.Add(listener);
+                tokenEventReceivers = new List<ITokenEvent>(tokenEventReceivers) { listener };
             }
         }
 
@@ -139,7 +142,7 @@ namespace GARDELIX.Tokens
         {
             if (listener != null && tokenEventReceivers.Contains(listener))
             {
-                tokenEventReceivers.Remove(listener);
+                tokenEventReceivers = tokenEventReceivers.Where(l => l != listener).ToList();
             }
         }
 
