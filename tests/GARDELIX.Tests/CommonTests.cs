@@ -75,12 +75,15 @@ namespace GARDELIX.Tests
             Assert.Equal(-1, KPMatch.indexOf(new byte[0], begin));
         }
 
-        private static MaskedBuffer Buffer(string text)
+        /// <summary>
+        /// The UTF-8 bytes of the text in a masked buffer.
+        /// </summary>
+        internal static MaskedBuffer Buffer(string text)
         {
             MaskedBuffer buffer = new MaskedBuffer();
-            foreach (char c in text)
+            foreach (byte b in Encoding.UTF8.GetBytes(text))
             {
-                buffer.Append((byte)c);
+                buffer.Append(b);
             }
             return buffer;
         }

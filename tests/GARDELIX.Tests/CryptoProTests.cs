@@ -32,6 +32,13 @@ namespace GARDELIX.Tests
             Assert.True(provider.CheckPassword(context));
             context.Password.Append((byte)'9');
             Assert.False(provider.CheckPassword(context));
+
+            // Cyrillic letters keep their bytes: another password of the same length is refused.
+            context = new CryptoContext(new CryptoContainer(CryptoProviderType.CryptoPro_40, null, 0)) { Password = CommonTests.Buffer("пароль"), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            Assert.True(provider.CheckPassword(context));
+            context.Password = CommonTests.Buffer("секрет");
+            Assert.False(provider.CheckPassword(context));
         }
 
         [Fact]

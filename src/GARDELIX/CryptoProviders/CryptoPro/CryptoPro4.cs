@@ -61,10 +61,10 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
             // Generate keys
             String password = context.Password.CopyText();
-            // Encoding.ASCII turns every non-ASCII character into '?'. SignData, CheckPassword and
-            // ChangePrivateKeyPassword encode the same way, so a given password always yields the
-            // same bytes.
-            byte[] bPassword = Encoding.ASCII.GetBytes(password + "\0");
+            // CopyText gives one character per byte, so Latin-1 gives back the password's own bytes,
+            // whatever its letters. SignData, CheckPassword and ChangePrivateKeyPassword encode the
+            // same way, so a given password always yields the same bytes.
+            byte[] bPassword = Encoding.GetEncoding("iso-8859-1").GetBytes(password + "\0");
 
             lib.GenerateKeyPair(containerId, bPassword, keyParams, signAlg);
         }
@@ -159,7 +159,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             {
                 X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
                 String password = context.Password.CopyText();
-                byte[] bPassword = Encoding.ASCII.GetBytes(password + "\0");
+                byte[] bPassword = Encoding.GetEncoding("iso-8859-1").GetBytes(password + "\0");
                 return lib.SignData(context.Container.Serial, bPassword, signerCert.RawData, data);
             }
             catch (Exception e1)
@@ -206,8 +206,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         public void ChangePrivateKeyPassword(CryptoContext context)
         {
-            byte[] oldPass = Encoding.ASCII.GetBytes(context.Password.CopyText() + "\0");
-            byte[] newPass = Encoding.ASCII.GetBytes(context.NewPassword.CopyText() + "\0");
+            byte[] oldPass = Encoding.GetEncoding("iso-8859-1").GetBytes(context.Password.CopyText() + "\0");
+            byte[] newPass = Encoding.GetEncoding("iso-8859-1").GetBytes(context.NewPassword.CopyText() + "\0");
             lib.ChangePassword(context.Container.Serial, oldPass, newPass);
         }
 

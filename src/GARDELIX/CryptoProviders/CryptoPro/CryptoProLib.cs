@@ -7,7 +7,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 {
     /// <summary>
     /// Thin P/Invoke wrapper over cpro4.dll. String parameters use the default ANSI marshalling,
-    /// and password arrays go across as zero-terminated ASCII bytes.
+    /// and password arrays go across as the password's own bytes, zero-terminated.
     /// </summary>
     [ComVisible(false)]
     public class CryptoProLib
@@ -101,15 +101,16 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
 
         /// <summary>
-        /// The password is ASCII-encoded here, matching the encoding CryptoPro4 uses for generation
-        /// and signing. A nonzero native result means the password matched.
+        /// The password is Latin-1-encoded here, which gives back its own bytes, matching the
+        /// encoding CryptoPro4 uses for generation and signing. A nonzero native result means the
+        /// password matched.
         /// </summary>
         public bool CheckPassword(String containerName, MaskedBuffer mbKeyPassword)
         {
 
             String strPassword = mbKeyPassword.CopyText();
 
-            byte[] bPassword = Encoding.ASCII.GetBytes(strPassword + "\0");
+            byte[] bPassword = Encoding.GetEncoding("iso-8859-1").GetBytes(strPassword + "\0");
 
             return _checkPassword(containerName, bPassword) != 0;
         }
