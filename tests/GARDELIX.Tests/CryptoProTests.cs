@@ -42,6 +42,28 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
+        public void DeleteKeyRemovesOnlyTheFilesOfTheKey()
+        {
+            CryptoPro4 provider = new CryptoPro4();
+            string cpro = System.IO.Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".gardelix", "cpro");
+            // A key without a request has no folder of its own.
+            CryptoContext context = new CryptoContext(new CryptoContainer(CryptoProviderType.CryptoPro_40, null, 0)) { Password = CommonTests.Buffer("12345678"), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            provider.DeleteKey(context);
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(cpro, context.Container.Serial)));
+
+            // A folder the user chose keeps the files that are not the key's.
+            string location = Host.TempDir();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(location, "other.txt"), "other");
+            context = new CryptoContext(new CryptoContainer(CryptoProviderType.CryptoPro_40, null, 0) { Location = location }) { Password = CommonTests.Buffer("12345678"), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            provider.MakeCertificateRequest(context);
+            provider.DeleteKey(context);
+            Assert.Equal(new[] { System.IO.Path.Combine(location, "other.txt") }, System.IO.Directory.GetFileSystemEntries(location));
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(cpro, context.Container.Serial)));
+        }
+
+        [Fact]
         public void CreateCsrAndFinalizeKeyMakeACspKey()
         {
             BrowserSession session = Host.Open();

@@ -272,13 +272,24 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         }
 
         /// <summary>
-        /// The container folder is removed before the native container. If Directory.Delete throws,
-        /// DeleteContainer is not reached.
+        /// The container folder, if there is one, is removed before the native container. A
+        /// location used as given may hold other containers and files, so there only the request
+        /// file goes.
         /// </summary>
         public void DeleteKey(CryptoContext context)
         {
             String path = location2path(context.Container);
-            Directory.Delete(path, true);
+            if (Directory.Exists(path))
+            {
+                if (path == context.Container.Location)
+                {
+                    File.Delete(Path.Combine(path, StrCertificateRequestFilename));
+                }
+                else
+                {
+                    Directory.Delete(path, true);
+                }
+            }
             lib.DeleteContainer(context.Container.Serial);
         }
     } // Class
