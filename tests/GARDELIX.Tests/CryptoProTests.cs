@@ -83,6 +83,8 @@ namespace GARDELIX.Tests
         public void LoadedCspKeySignsContentAndFiles()
         {
             BrowserSession session = MessageProTests.LoadedKey("cp-sign", "cp-pass1", "CryptoPro_40");
+            // Another key of the same person: each key signs with its own certificate.
+            BrowserSession other = MessageProTests.LoadedKey("cp-sign-other", "cp-pass2", "CryptoPro_40");
             Host.NoError(Host.Call(session, "unload-key"));
             var answers = Host.Passwords("wrong", "cp-pass1");
             JObject reply = Host.Call(session, "load-key", new { GARDELIX_USER_ID = "cp-sign" });
@@ -93,8 +95,13 @@ namespace GARDELIX.Tests
             var preview = Host.Preview(true);
             reply = Host.Call(session, "sign", new { GARDELIX_CONTENT = Convert.ToBase64String(content), GARDELIX_FILES = new[] { new { FILE_NAME = "a.txt", FILE_DATA = new[] { "YWJj" } } } });
             preview.Wait();
-            TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content);
+            Assert.Equal((string)MessageProTests.Listed(session, "cp-sign")["keyId"], TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content));
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_FILE_SIGNATURES"][0]["FILE_SIGNATURE"]), Encoding.ASCII.GetBytes("abc"));
+
+            preview = Host.Preview(true);
+            reply = Host.Call(other, "sign", new { GARDELIX_CONTENT = Convert.ToBase64String(content) });
+            preview.Wait();
+            Assert.Equal((string)MessageProTests.Listed(other, "cp-sign-other")["keyId"], TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content));
         }
 
         [Fact]

@@ -34,14 +34,16 @@ namespace GARDELIX.Tests
         }
 
         /// <summary>
-        /// Passes when the detached DER CMS signature verifies over the data.
+        /// Passes when the detached DER CMS signature verifies over the data; returns the
+        /// thumbprint of the signer's certificate.
         /// </summary>
-        public static void Verify(byte[] signature, byte[] data)
+        public static string Verify(byte[] signature, byte[] data)
         {
             string name = Path.Combine(dir, "s" + (++serial));
             File.WriteAllBytes(name + ".sig", signature);
             File.WriteAllBytes(name + ".dat", data);
-            Host.Run("openssl", $"cms -verify -engine gost -binary -noverify -inform DER -in {name}.sig -content {name}.dat -out /dev/null");
+            Host.Run("openssl", $"cms -verify -engine gost -binary -noverify -inform DER -in {name}.sig -content {name}.dat -out /dev/null -signer {name}.pem");
+            return new System.Security.Cryptography.X509Certificates.X509Certificate2(name + ".pem").Thumbprint;
         }
     }
 }

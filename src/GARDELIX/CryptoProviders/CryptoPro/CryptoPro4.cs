@@ -150,14 +150,15 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         }
 
         /// <summary>
-        /// Any failure is logged to the console and rethrown as CryptoProviderException. The
-        /// original exception is not attached.
+        /// The signer certificate is the container's own: another key of the same person has a
+        /// certificate with the same subject. Any failure is logged to the console and rethrown as
+        /// CryptoProviderException. The original exception is not attached.
         /// </summary>
         public byte[] SignData(CryptoContext context, byte[] data)
         {
             try
             {
-                X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
+                X509Certificate2 signerCert = new X509Certificate2(context.Container.Certificate);
                 String password = context.Password.CopyText();
                 byte[] bPassword = Encoding.GetEncoding("iso-8859-1").GetBytes(password + "\0");
                 return lib.SignData(context.Container.Serial, bPassword, signerCert.RawData, data);
