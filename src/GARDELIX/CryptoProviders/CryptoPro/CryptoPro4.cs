@@ -184,6 +184,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
             if (origCerts.Count == 0)
             {
+                store.Close();
                 return null;
             }
 

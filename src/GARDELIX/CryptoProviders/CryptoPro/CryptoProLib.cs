@@ -82,8 +82,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         }
 
         /// <summary>
-        /// Copies out_len bytes from the native buffer into a managed array. Callers receive only
-        /// the managed copy.
+        /// Copies out_len bytes from the native buffer into a managed array and frees the native
+        /// buffer. Callers receive only the managed copy.
         /// </summary>
         public byte[] MakeCertificateRequest(String containerName, String csrData)
         {
@@ -95,6 +95,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             // Copy memory to byte array
             byte[] csrDer = new byte[out_len];
             Marshal.Copy(out_buf, csrDer, 0, out_len);
+            FreeBuffer(out_buf);
 
             return csrDer;
         }
@@ -141,7 +142,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         /// <summary>
         /// The signer certificate and the data go in with their lengths. The native signature
-        /// buffer is copied into a managed array of siglen bytes.
+        /// buffer is copied into a managed array of siglen bytes and freed.
         /// </summary>
         public byte[] SignData(String containerName, byte[] pass, byte[] cert, byte[] data)
         {
@@ -150,6 +151,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             _signData(containerName, pass, cert, cert.Length, data, data.Length, out sign, out siglen);
             byte[] csig = new byte[siglen];
             Marshal.Copy(sign, csig, 0, siglen);
+            FreeBuffer(sign);
             return csig;
         }
 
