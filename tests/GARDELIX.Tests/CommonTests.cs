@@ -1,7 +1,9 @@
 using System;
+using System.Linq;
 using System.Text;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.Passwords;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace GARDELIX.Tests
@@ -60,6 +62,18 @@ namespace GARDELIX.Tests
             Assert.Equal(new byte[] { 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x09, 0x01 }, Utils.oid2bytes("1.2.840.113549.1.9.1", false));
             Assert.Equal("06:06:2A:85:03:64:71:01", Utils.oid2der("1.2.643.100.113.1", true));
             Assert.Equal("2A:85:03:02:02:23:01", Utils.oid2der("1.2.643.2.2.35.1", false));
+        }
+
+        [Fact]
+        public void CertificateParserKeepsEveryNameValue()
+        {
+            // Subject: CN=C:\keys, OU=Отдел 1, OU=Отдел 2.
+            CertificateParser parser = new CertificateParser(Convert.FromBase64String("MIIB2DCCAX2gAwIBAgIUCP9HrFHl/2dXdgvNghKHnIyIqPgwCgYIKoZIzj0EAwIwQDEQMA4GA1UEAwwHQzpca2V5czEVMBMGA1UECwwM0J7RgtC00LXQuyAxMRUwEwYDVQQLDAzQntGC0LTQtdC7IDIwIBcNMjYxMjE0MDYzMTQ1WhgPMjEyNjExMjAwNjMxNDVaMEAxEDAOBgNVBAMMB0M6XGtleXMxFTATBgNVBAsMDNCe0YLQtNC10LsgMTEVMBMGA1UECwwM0J7RgtC00LXQuyAyMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEYqlj8eajcBgbI2iZaZ+hzc6yl17f9VETyFhF3QQOwZLZibBxDhOMgVsYWcSqKcz3tddZI7lA32smE6+1qYOreaNTMFEwHQYDVR0OBBYEFJL317mMxGnY2RaIpL9R9qniqX8CMB8GA1UdIwQYMBaAFJL317mMxGnY2RaIpL9R9qniqX8CMA8GA1UdEwEB/wQFMAMBAf8wCgYIKoZIzj0EAwIDSQAwRgIhAKStWU+gEVg9CqXwxwBd5Fa+az4Kkwenlp5nJQ7KqtppAiEAnOLHPn36kDGebfmAtRN4rbA3g13Q1cKHt62pJHlz450="));
+            // LoadKey reads DN as a JSON array.
+            JToken[] dn = JObject.Parse("{DN:[" + parser.DN + "]}")["DN"].ToArray();
+            Assert.Equal("C:\\keys", parser.CommonName);
+            Assert.Contains(dn, d => (string)d["OIDCODE"] == "commonName" && (string)d["VALUE"] == "C:\\keys");
+            Assert.Contains(dn, d => (string)d["OIDCODE"] == "organizationalUnitName" && (string)d["VALUE"] == "Отдел 1, Отдел 2");
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -10,7 +11,8 @@ namespace GARDELIX.CryptoProviders.Common
 {
     /// <summary>
     /// Wraps an X509Certificate2 and decodes its subject name with CryptDecodeObject into dictRDNs.
-    /// The map is keyed by dotted OID string and filled once in each constructor.
+    /// The map is keyed by dotted OID string and filled once in each constructor; the values of an
+    /// OID that the subject repeats are joined with ", ".
     /// </summary>
     [ComVisible(false)]
     public class CertificateParser
@@ -36,7 +38,7 @@ namespace GARDELIX.CryptoProviders.Common
         private const String KP_FSS = "KP_FSS";
         private const String OGRN = "OGRN";
         private const String SNILS = "SNILS";
-        private const String OGRNIP = "ORGNIP";
+        private const String OGRNIP = "OGRNIP";
 
 
         /// <summary>
@@ -270,7 +272,7 @@ namespace GARDELIX.CryptoProviders.Common
                     {
                         name = "";
                     }
-                    sb.Append("{\"OID\":\"").Append(kvp.Key).Append("\",\"OIDCODE\":\"").Append(name).Append("\",\"VALUE\":\"").Append(kvp.Value.Replace("\"", "\\\"")).Append("\"}");
+                    sb.Append("{\"OID\":\"").Append(kvp.Key).Append("\",\"OIDCODE\":\"").Append(name).Append("\",\"VALUE\":").Append(JsonConvert.ToString(kvp.Value)).Append("}");
                 }
                 return sb.ToString();
             }
@@ -337,9 +339,11 @@ namespace GARDELIX.CryptoProviders.Common
                                         value = Marshal.PtrToStringUni(ptr);
                                         Marshal.FreeHGlobal(ptr);
                                     }
-                                    // Dictionary.Add throws ArgumentException if the subject
-                                    // repeats an OID.
-                                    dictRDNs.Add(Marshal.PtrToStringAnsi(rdnAttr.pszObjId), value);
+                                    // A repeated OID, such as a second organizational unit,
+                                    // adds its value to the first.
+                                    String oid = Marshal.PtrToStringAnsi(rdnAttr.pszObjId);
+                                    String first;
+                                    dictRDNs[oid] = dictRDNs.TryGetValue(oid, out first) ? first + ", " + value : value;
                                 }
                             }
                         }
