@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.Passwords;
 using Newtonsoft.Json.Linq;
@@ -74,6 +75,15 @@ namespace GARDELIX.Tests
             Assert.Equal("C:\\keys", parser.CommonName);
             Assert.Contains(dn, d => (string)d["OIDCODE"] == "commonName" && (string)d["VALUE"] == "C:\\keys");
             Assert.Contains(dn, d => (string)d["OIDCODE"] == "organizationalUnitName" && (string)d["VALUE"] == "Отдел 1, Отдел 2");
+        }
+
+        [Fact]
+        public void ContainerWithoutAUserIsPersisted()
+        {
+            CryptoContainer container = new CryptoContainer(CryptoProviderType.MessagePro4, "NOUSER", 0);
+            container.Persist();
+            Assert.True(container.ItemExists("CryptoProviderType"));
+            container.Destroy();
         }
 
         [Fact]

@@ -234,8 +234,9 @@ namespace GARDELIX.CryptoProviders
                         {
                             ItemKey.SetValue("Serial", Serial);
                             ItemKey.SetValue("Slot", Slot);
-                            ItemKey.SetValue("UserId", UserId);
-                            ItemKey.SetValue("UserName", UserName);
+                            // A container from the public constructor may be saved before its user is set.
+                            if (UserId != null) ItemKey.SetValue("UserId", UserId); else ItemKey.DeleteValue("UserId", false);
+                            if (UserName != null) ItemKey.SetValue("UserName", UserName); else ItemKey.DeleteValue("UserName", false);
                             // The enum is stored as its name string, which EnumerateAll parses
                             // back with ignoreCase.
                             ItemKey.SetValue("CryptoProviderType", Type);
