@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
+using GARDELIX.CryptoProviders.MessagePro;
 using GARDELIX.Data;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -116,6 +117,33 @@ namespace GARDELIX.Tests
             Assert.Equal(keyId, (string)reply["data"]["keyId"]);
             byte[] request = Utils.pem2der((string)reply["data"]["requestPem"], "CERTIFICATE REQUEST");
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["requestSignature"]), request);
+        }
+
+        private static CryptoContext NewKey(MessagePro provider, string password)
+        {
+            CryptoContext context = new CryptoContext(new CryptoContainer(CryptoProviderType.MessagePro4, Guid.NewGuid().ToString("N"), 0)) { Password = CommonTests.Buffer(password), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            provider.MakeCertificateRequest(context);
+            return context;
+        }
+
+        [Fact]
+        public void ProvidersStartInAnyFolderAndAnswerTheirOwnPasswords()
+        {
+            string folder = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            MessagePro first;
+            try
+            {
+                first = new MessagePro();
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(folder);
+            }
+            CryptoContext context = NewKey(first, "first-pass");
+            NewKey(new MessagePro(), "second-pass");
+            first.MakeCertificateRequest(context);
         }
 
         [Fact]

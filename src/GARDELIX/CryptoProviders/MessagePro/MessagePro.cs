@@ -33,14 +33,14 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 Name = "Message-PRO 4"
             };
 
-            // Init checks the library signature against the current working directory, not the
-            // application path. Starting from another directory makes the constructor throw.
+            // Init checks the library signature in the application path, whatever the current
+            // working directory.
             dll = new Library();
-            dllLibraryPath = Directory.GetCurrentDirectory();
+            dllLibraryPath = Shared.GetAppPath();
             Init();
-            // The delegates are kept in static fields so the native library can still call them
-            // after the calls that register them return. Every new instance replaces them with
-            // delegates bound to itself.
+            // The delegates are kept in fields so the native library can still call them after
+            // the calls that register them return. Each instance registers its own, bound to
+            // itself.
             keysNewPasswordCallbackFun = new Library.KeysNewPasswordCallbackFun(KeysNewPasswordCallbackFun);
             keysPasswordCallbackFun = new Library.KeysPasswordCallbackFun(KeysPasswordCallbackFun);
         }
@@ -52,8 +52,8 @@ namespace GARDELIX.CryptoProviders.MessagePro
         private Library dll;
         private string dllLibraryPath;
 
-        private static Library.KeysNewPasswordCallbackFun keysNewPasswordCallbackFun;
-        private static Library.KeysPasswordCallbackFun keysPasswordCallbackFun;
+        private Library.KeysNewPasswordCallbackFun keysNewPasswordCallbackFun;
+        private Library.KeysPasswordCallbackFun keysPasswordCallbackFun;
         /// <summary>
         /// PSE files that PersistPSE moves, or deletes at the target when the source lacks them.
         /// </summary>
