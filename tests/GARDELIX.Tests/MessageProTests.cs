@@ -117,6 +117,11 @@ namespace GARDELIX.Tests
             Assert.Equal(keyId, (string)reply["data"]["keyId"]);
             byte[] request = Utils.pem2der((string)reply["data"]["requestPem"], "CERTIFICATE REQUEST");
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["requestSignature"]), request);
+
+            // The active certificate is not the new key's: it is refused and stays in place.
+            string active = Path.Combine(PsePath("mp-rekey"), "cert.pem");
+            Host.Error(Finalize(session, "mp-rekey", "new-pass", File.ReadAllText(active)));
+            Assert.True(File.Exists(active));
         }
 
         private static CryptoContext NewKey(MessagePro provider, string password)

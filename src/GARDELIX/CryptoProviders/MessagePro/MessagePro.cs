@@ -70,6 +70,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
         private const string strNewKeyFilename = "keyn.der";
         private const string strOldKeyFilename = "key.der";
         private const string strCertificateFilename = "cert.pem";
+        private const string strNewCertificateFilename = "certn.pem";
         private const string strCertificateRequestFilename = "req.pem";
         private MaskedBuffer newPassword = null;
         private MaskedBuffer currentPassword = null;
@@ -474,8 +475,8 @@ namespace GARDELIX.CryptoProviders.MessagePro
         }
 
         /// <summary>
-        /// Installs an issued certificate. It is written as cert.pem, checked against the pending
-        /// keyn.der, and then keyn.der replaces key.der.
+        /// Installs an issued certificate. It is written as certn.pem and checked against the
+        /// pending keyn.der; only then keyn.der replaces key.der and the certificate cert.pem.
         /// </summary>
         public void StoreCertificate(CryptoContext context, byte[] certificate)
         {
@@ -486,19 +487,20 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 dll.PKCS7Init(strPSEPath);
 
                 string strCertificatePath = Path.Combine(strPSEPath, strCertificateFilename);
+                string strNewCertificatePath = Path.Combine(strPSEPath, strNewCertificateFilename);
 
-                File.WriteAllText(strCertificatePath, Utils.der2pem(certificate, "CERTIFICATE", 64));
+                File.WriteAllText(strNewCertificatePath, Utils.der2pem(certificate, "CERTIFICATE", 64));
 
                 currentPassword?.Dispose();
                 currentPassword = context.Password.Copy();
 
                 dll.SetKeysPasswordCallbackFun(keysPasswordCallbackFun);
                 
-                if (!dll.CertAndPSEPrivateKeyMatch(strCertificatePath, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename)))
+                if (!dll.CertAndPSEPrivateKeyMatch(strNewCertificatePath, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename)))
                 {
-                    // A mismatching certificate is removed so cert.pem never pairs with the wrong
+                    // A mismatching certificate is removed, and cert.pem stays with the active
                     // key.
-                    File.Delete(strCertificatePath);
+                    File.Delete(strNewCertificatePath);
                     throw new CryptoProviderException("Сертификат и закрытый ключ не подходят друг к другу");
                 }
 
@@ -510,16 +512,18 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 {
                 }
 
-                // Delete then move. If the move fails after the delete, neither key.der nor the
-                // swapped-in key is at key.der, and the error is swallowed.
-                try
+                // The pending key takes key.der's place in one step. A failure stops the install
+                // here, so key.der, cert.pem and the container stay as they were.
+                if (File.Exists(Path.Combine(strPSEPath, strOldKeyFilename)))
                 {
-                    File.Delete(Path.Combine(strPSEPath, strOldKeyFilename));
+                    File.Replace(Path.Combine(strPSEPath, strNewKeyFilename), Path.Combine(strPSEPath, strOldKeyFilename), null);
+                }
+                else
+                {
                     File.Move(Path.Combine(strPSEPath, strNewKeyFilename), Path.Combine(strPSEPath, strOldKeyFilename));
                 }
-                catch
-                {
-                }
+                File.Copy(strNewCertificatePath, strCertificatePath, true);
+                File.Delete(strNewCertificatePath);
 
                 context.Container.Request = null;
                 context.Container.Certificate = certificate;
