@@ -681,14 +681,15 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 CryptoContext context = new CryptoContext(newContainer);
 
 
-                // Finds the drive whose root starts the device path. A removable drive, or a path
-                // on no known drive, makes the container keep the removable drive letter as its
-                // location.
+                // Finds the drive whose root starts the device path. A removable drive, or a drive
+                // letter of no present drive, makes the container keep the removable drive letter
+                // as its location. Any other path, such as a network share, is copied like a fixed
+                // disk.
                 var driveInfo = Array.Find(DriveInfo.GetDrives(), info => associatedDevice.StartsWith(info.Name));
                 bool bNeedToChangeLocation = false;
                 if (associatedDevice.Length > 0)
                 {
-                    if (driveInfo == null || driveInfo.DriveType == DriveType.Removable)
+                    if (driveInfo == null ? Regex.IsMatch(associatedDevice, @"^[A-z]:") : driveInfo.DriveType == DriveType.Removable)
                     {
                         bNeedToChangeLocation = true;
                         newContainer.Location = associatedDevice;
