@@ -230,6 +230,11 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 finally
                 {
                     newPassword?.Dispose();
+                    // A new PSE that failed is not left behind in the temporary folder.
+                    if (bNewPSE && Directory.Exists(tempPSE))
+                    {
+                        Directory.Delete(tempPSE, true);
+                    }
                 }
             }
             finally
@@ -395,6 +400,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
                                 context.lstCRLs.Add(crl);
                             }
                         }
+                        CAkey.Close();
                     }
                     else
                     {
