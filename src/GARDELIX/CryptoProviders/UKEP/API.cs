@@ -70,6 +70,8 @@ namespace GARDELIX.CryptoProviders.UKEP
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool CryptGetUserKey(IntPtr hProv, uint dwKeySpec, out IntPtr phUserKey);
         [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool CryptDestroyKey(IntPtr hKey);
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool CryptGetKeyParam(IntPtr hKey, uint dwParam, IntPtr pbData, ref uint pdwDataLen, uint dwFlags);
 
         [DllImport("crypt32.dll", SetLastError = true)]
@@ -82,6 +84,8 @@ namespace GARDELIX.CryptoProviders.UKEP
         public static extern bool CertCloseStore(IntPtr hCertStore, uint dwFlags);
         [DllImport("crypt32.dll", SetLastError = true)]
         public static extern IntPtr CertCreateCertificateContext(uint dwCertEncodingType, IntPtr pbCertEncoded, uint cbCertEncoded);
+        [DllImport("crypt32.dll", SetLastError = true)]
+        public static extern bool CertFreeCertificateContext(IntPtr pCertContext);
         [DllImport("crypt32.dll", SetLastError = true)]
         public static extern bool CryptSignMessage(IntPtr pSignPara, bool fDetachedSignature, uint cToBeSigned, IntPtr rgpbToBeSigned, IntPtr rgcbToBeSigned, IntPtr pbSignedBlob, ref uint pcbSignedBlob);
 

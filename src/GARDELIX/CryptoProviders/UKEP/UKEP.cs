@@ -71,13 +71,18 @@ namespace GARDELIX.CryptoProviders.UKEP
 
             hStore = API.CertOpenSystemStoreA(IntPtr.Zero, "My");
             if (hStore == IntPtr.Zero)
-                throw new Exception(string.Format("CertOpenSystemStore error 0x{0:8X}", API.GetLastError()));
+                throw new Exception(string.Format("CertOpenSystemStore error 0x{0:X8}", API.GetLastError()));
 
             IntPtr hProv;
-            // This context is never used or released here. Only its acquisition is checked.
+            // This context is never used here. Only its acquisition is checked.
             API.CryptAcquireContext(out hProv, null, "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", API.PROV_GOST_2001_DH, API.CRYPT_VERIFYCONTEXT);
             if (hProv == IntPtr.Zero)
-                throw new Exception(string.Format("CryptAcquireContext error 0x{0:8X}", API.GetLastError()));
+            {
+                uint error = API.GetLastError();
+                API.CertCloseStore(hStore, 0);
+                throw new Exception(string.Format("CryptAcquireContext error 0x{0:X8}", error));
+            }
+            API.CryptReleaseContext(hProv, 0);
 
             do
             {
@@ -133,7 +138,7 @@ namespace GARDELIX.CryptoProviders.UKEP
             IntPtr hProv;
             API.CryptAcquireContext(out hProv, null, "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", API.PROV_GOST_2001_DH, API.CRYPT_VERIFYCONTEXT);
             if (hProv == IntPtr.Zero)
-                throw new Exception(string.Format("CryptAcquireContext error 0x{0:8X}", API.GetLastError()));
+                throw new Exception(string.Format("CryptAcquireContext error 0x{0:X8}", API.GetLastError()));
 
             uint dwFlags = API.CRYPT_FIRST;
             uint dwData = 0;
@@ -155,10 +160,10 @@ namespace GARDELIX.CryptoProviders.UKEP
                 }
                 else
                     strName = Marshal.PtrToStringAnsi(ptr);
-                IntPtr hProv2;
+                IntPtr hProv2 = IntPtr.Zero;
                 IntPtr hKey;
                 // Only the AT_KEYEXCHANGE key is examined. Containers whose key can't be opened
-                // are skipped silently.
+                // are skipped silently. The key and the context are released after each container.
                 if (API.CryptAcquireContext(out hProv2, strName, "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", API.PROV_GOST_2001_DH, 0) && API.CryptGetUserKey(hProv2, (uint)API.AT_KEYEXCHANGE, out hKey))
                 {
                     dwData = 0;
@@ -172,17 +177,23 @@ namespace GARDELIX.CryptoProviders.UKEP
                             IntPtr pTemp = API.CertCreateCertificateContext(API.X509_ASN_ENCODING, ptr2, dwData);
                             if (pTemp != IntPtr.Zero)
                             {
+                                // X509Certificate2 keeps a copy of the context.
                                 X509Certificate2 cert = new X509Certificate2(pTemp);
+                                API.CertFreeCertificateContext(pTemp);
                                 if (!cert.SignatureAlgorithm.Value.StartsWith("1.2.840.113549"))
                                     certs.Add(cert.Thumbprint, cert);
                             }
-                            Marshal.FreeHGlobal(ptr2);
                         }
+                        Marshal.FreeHGlobal(ptr2);
                     }
+                    API.CryptDestroyKey(hKey);
                 }
+                if (hProv2 != IntPtr.Zero)
+                    API.CryptReleaseContext(hProv2, 0);
                 Marshal.FreeHGlobal(ptr);
                 dwFlags = API.CRYPT_NEXT;
             }
+            API.CryptReleaseContext(hProv, 0);
             return certs;
         }
 
