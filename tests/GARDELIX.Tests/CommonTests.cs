@@ -1,7 +1,10 @@
 using System;
+using System.Linq;
 using System.Text;
+using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
 using GARDELIX.Passwords;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace GARDELIX.Tests
@@ -63,6 +66,27 @@ namespace GARDELIX.Tests
         }
 
         [Fact]
+        public void CertificateParserKeepsEveryNameValue()
+        {
+            // Subject: CN=C:\keys, OU=Отдел 1, OU=Отдел 2.
+            CertificateParser parser = new CertificateParser(Convert.FromBase64String("MIIB2DCCAX2gAwIBAgIUCP9HrFHl/2dXdgvNghKHnIyIqPgwCgYIKoZIzj0EAwIwQDEQMA4GA1UEAwwHQzpca2V5czEVMBMGA1UECwwM0J7RgtC00LXQuyAxMRUwEwYDVQQLDAzQntGC0LTQtdC7IDIwIBcNMjYxMjE0MDYzMTQ1WhgPMjEyNjExMjAwNjMxNDVaMEAxEDAOBgNVBAMMB0M6XGtleXMxFTATBgNVBAsMDNCe0YLQtNC10LsgMTEVMBMGA1UECwwM0J7RgtC00LXQuyAyMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEYqlj8eajcBgbI2iZaZ+hzc6yl17f9VETyFhF3QQOwZLZibBxDhOMgVsYWcSqKcz3tddZI7lA32smE6+1qYOreaNTMFEwHQYDVR0OBBYEFJL317mMxGnY2RaIpL9R9qniqX8CMB8GA1UdIwQYMBaAFJL317mMxGnY2RaIpL9R9qniqX8CMA8GA1UdEwEB/wQFMAMBAf8wCgYIKoZIzj0EAwIDSQAwRgIhAKStWU+gEVg9CqXwxwBd5Fa+az4Kkwenlp5nJQ7KqtppAiEAnOLHPn36kDGebfmAtRN4rbA3g13Q1cKHt62pJHlz450="));
+            // LoadKey reads DN as a JSON array.
+            JToken[] dn = JObject.Parse("{DN:[" + parser.DN + "]}")["DN"].ToArray();
+            Assert.Equal("C:\\keys", parser.CommonName);
+            Assert.Contains(dn, d => (string)d["OIDCODE"] == "commonName" && (string)d["VALUE"] == "C:\\keys");
+            Assert.Contains(dn, d => (string)d["OIDCODE"] == "organizationalUnitName" && (string)d["VALUE"] == "Отдел 1, Отдел 2");
+        }
+
+        [Fact]
+        public void ContainerWithoutAUserIsPersisted()
+        {
+            CryptoContainer container = new CryptoContainer(CryptoProviderType.MessagePro4, "NOUSER", 0);
+            container.Persist();
+            Assert.True(container.ItemExists("CryptoProviderType"));
+            container.Destroy();
+        }
+
+        [Fact]
         public void KPMatchFindsTheFirstMatchFromAnOffset()
         {
             byte[] data = Encoding.ASCII.GetBytes("ABABABC -----BEGIN X-----BEGIN");
@@ -75,12 +99,15 @@ namespace GARDELIX.Tests
             Assert.Equal(-1, KPMatch.indexOf(new byte[0], begin));
         }
 
-        private static MaskedBuffer Buffer(string text)
+        /// <summary>
+        /// The UTF-8 bytes of the text in a masked buffer.
+        /// </summary>
+        internal static MaskedBuffer Buffer(string text)
         {
             MaskedBuffer buffer = new MaskedBuffer();
-            foreach (char c in text)
+            foreach (byte b in Encoding.UTF8.GetBytes(text))
             {
-                buffer.Append((byte)c);
+                buffer.Append(b);
             }
             return buffer;
         }

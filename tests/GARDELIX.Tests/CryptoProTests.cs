@@ -32,6 +32,35 @@ namespace GARDELIX.Tests
             Assert.True(provider.CheckPassword(context));
             context.Password.Append((byte)'9');
             Assert.False(provider.CheckPassword(context));
+
+            // Cyrillic letters keep their bytes: another password of the same length is refused.
+            context = new CryptoContext(new CryptoContainer(CryptoProviderType.CryptoPro_40, null, 0)) { Password = CommonTests.Buffer("пароль"), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            Assert.True(provider.CheckPassword(context));
+            context.Password = CommonTests.Buffer("секрет");
+            Assert.False(provider.CheckPassword(context));
+        }
+
+        [Fact]
+        public void DeleteKeyRemovesOnlyTheFilesOfTheKey()
+        {
+            CryptoPro4 provider = new CryptoPro4();
+            string cpro = System.IO.Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".gardelix", "cpro");
+            // A key without a request has no folder of its own.
+            CryptoContext context = new CryptoContext(new CryptoContainer(CryptoProviderType.CryptoPro_40, null, 0)) { Password = CommonTests.Buffer("12345678"), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            provider.DeleteKey(context);
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(cpro, context.Container.Serial)));
+
+            // A folder the user chose keeps the files that are not the key's.
+            string location = Host.TempDir();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(location, "other.txt"), "other");
+            context = new CryptoContext(new CryptoContainer(CryptoProviderType.CryptoPro_40, null, 0) { Location = location }) { Password = CommonTests.Buffer("12345678"), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            provider.MakeCertificateRequest(context);
+            provider.DeleteKey(context);
+            Assert.Equal(new[] { System.IO.Path.Combine(location, "other.txt") }, System.IO.Directory.GetFileSystemEntries(location));
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(cpro, context.Container.Serial)));
         }
 
         [Fact]
@@ -54,6 +83,8 @@ namespace GARDELIX.Tests
         public void LoadedCspKeySignsContentAndFiles()
         {
             BrowserSession session = MessageProTests.LoadedKey("cp-sign", "cp-pass1", "CryptoPro_40");
+            // Another key of the same person: each key signs with its own certificate.
+            BrowserSession other = MessageProTests.LoadedKey("cp-sign-other", "cp-pass2", "CryptoPro_40");
             Host.NoError(Host.Call(session, "unload-key"));
             var answers = Host.Passwords("wrong", "cp-pass1");
             JObject reply = Host.Call(session, "load-key", new { GARDELIX_USER_ID = "cp-sign" });
@@ -64,8 +95,13 @@ namespace GARDELIX.Tests
             var preview = Host.Preview(true);
             reply = Host.Call(session, "sign", new { GARDELIX_CONTENT = Convert.ToBase64String(content), GARDELIX_FILES = new[] { new { FILE_NAME = "a.txt", FILE_DATA = new[] { "YWJj" } } } });
             preview.Wait();
-            TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content);
+            Assert.Equal((string)MessageProTests.Listed(session, "cp-sign")["keyId"], TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content));
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_FILE_SIGNATURES"][0]["FILE_SIGNATURE"]), Encoding.ASCII.GetBytes("abc"));
+
+            preview = Host.Preview(true);
+            reply = Host.Call(other, "sign", new { GARDELIX_CONTENT = Convert.ToBase64String(content) });
+            preview.Wait();
+            Assert.Equal((string)MessageProTests.Listed(other, "cp-sign-other")["keyId"], TestCA.Verify(Convert.FromBase64String((string)reply["data"]["GARDELIX_SIGNATURE"]), content));
         }
 
         [Fact]

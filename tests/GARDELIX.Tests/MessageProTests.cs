@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using GARDELIX.CryptoProviders;
 using GARDELIX.CryptoProviders.Common;
+using GARDELIX.CryptoProviders.MessagePro;
 using GARDELIX.Data;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -122,6 +123,38 @@ namespace GARDELIX.Tests
             Assert.Equal(keyId, (string)reply["data"]["keyId"]);
             byte[] request = Utils.pem2der((string)reply["data"]["requestPem"], "CERTIFICATE REQUEST");
             TestCA.Verify(Convert.FromBase64String((string)reply["data"]["requestSignature"]), request);
+
+            // The active certificate is not the new key's: it is refused and stays in place.
+            string active = Path.Combine(PsePath("mp-rekey"), "cert.pem");
+            Host.Error(Finalize(session, "mp-rekey", "new-pass", File.ReadAllText(active)));
+            Assert.True(File.Exists(active));
+        }
+
+        private static CryptoContext NewKey(MessagePro provider, string password)
+        {
+            CryptoContext context = new CryptoContext(new CryptoContainer(CryptoProviderType.MessagePro4, Guid.NewGuid().ToString("N"), 0)) { Password = CommonTests.Buffer(password), CertificateRequestData = new CSRData(Samples.CsrXml()) };
+            provider.GenerateKeyPair(context);
+            provider.MakeCertificateRequest(context);
+            return context;
+        }
+
+        [Fact]
+        public void ProvidersStartInAnyFolderAndAnswerTheirOwnPasswords()
+        {
+            string folder = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            MessagePro first;
+            try
+            {
+                first = new MessagePro();
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(folder);
+            }
+            CryptoContext context = NewKey(first, "first-pass");
+            NewKey(new MessagePro(), "second-pass");
+            first.MakeCertificateRequest(context);
         }
 
         [Fact]

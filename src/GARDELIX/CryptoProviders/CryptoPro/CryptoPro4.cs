@@ -61,10 +61,10 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
             // Generate keys
             String password = context.Password.CopyText();
-            // Encoding.ASCII turns every non-ASCII character into '?'. SignData, CheckPassword and
-            // ChangePrivateKeyPassword encode the same way, so a given password always yields the
-            // same bytes.
-            byte[] bPassword = Encoding.ASCII.GetBytes(password + "\0");
+            // CopyText gives one character per byte, so Latin-1 gives back the password's own bytes,
+            // whatever its letters. SignData, CheckPassword and ChangePrivateKeyPassword encode the
+            // same way, so a given password always yields the same bytes.
+            byte[] bPassword = Encoding.GetEncoding("iso-8859-1").GetBytes(password + "\0");
 
             lib.GenerateKeyPair(containerId, bPassword, keyParams, signAlg);
         }
@@ -150,16 +150,17 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         }
 
         /// <summary>
-        /// Any failure is logged to the console and rethrown as CryptoProviderException. The
-        /// original exception is not attached.
+        /// The signer certificate is the container's own: another key of the same person has a
+        /// certificate with the same subject. Any failure is logged to the console and rethrown as
+        /// CryptoProviderException. The original exception is not attached.
         /// </summary>
         public byte[] SignData(CryptoContext context, byte[] data)
         {
             try
             {
-                X509Certificate2 signerCert = GetSignerCert(context.Container.UserName);
+                X509Certificate2 signerCert = new X509Certificate2(context.Container.Certificate);
                 String password = context.Password.CopyText();
-                byte[] bPassword = Encoding.ASCII.GetBytes(password + "\0");
+                byte[] bPassword = Encoding.GetEncoding("iso-8859-1").GetBytes(password + "\0");
                 return lib.SignData(context.Container.Serial, bPassword, signerCert.RawData, data);
             }
             catch (Exception e1)
@@ -183,6 +184,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
             if (origCerts.Count == 0)
             {
+                store.Close();
                 return null;
             }
 
@@ -206,8 +208,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         public void ChangePrivateKeyPassword(CryptoContext context)
         {
-            byte[] oldPass = Encoding.ASCII.GetBytes(context.Password.CopyText() + "\0");
-            byte[] newPass = Encoding.ASCII.GetBytes(context.NewPassword.CopyText() + "\0");
+            byte[] oldPass = Encoding.GetEncoding("iso-8859-1").GetBytes(context.Password.CopyText() + "\0");
+            byte[] newPass = Encoding.GetEncoding("iso-8859-1").GetBytes(context.NewPassword.CopyText() + "\0");
             lib.ChangePassword(context.Container.Serial, oldPass, newPass);
         }
 
@@ -272,13 +274,24 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         }
 
         /// <summary>
-        /// The container folder is removed before the native container. If Directory.Delete throws,
-        /// DeleteContainer is not reached.
+        /// The container folder, if there is one, is removed before the native container. A
+        /// location used as given may hold other containers and files, so there only the request
+        /// file goes.
         /// </summary>
         public void DeleteKey(CryptoContext context)
         {
             String path = location2path(context.Container);
-            Directory.Delete(path, true);
+            if (Directory.Exists(path))
+            {
+                if (path == context.Container.Location)
+                {
+                    File.Delete(Path.Combine(path, StrCertificateRequestFilename));
+                }
+                else
+                {
+                    Directory.Delete(path, true);
+                }
+            }
             lib.DeleteContainer(context.Container.Serial);
         }
     } // Class

@@ -7,7 +7,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 {
     /// <summary>
     /// Thin P/Invoke wrapper over cpro4.dll. String parameters use the default ANSI marshalling,
-    /// and password arrays go across as zero-terminated ASCII bytes.
+    /// and password arrays go across as the password's own bytes, zero-terminated.
     /// </summary>
     [ComVisible(false)]
     public class CryptoProLib
@@ -82,8 +82,8 @@ namespace GARDELIX.CryptoProviders.CryptoPro
         }
 
         /// <summary>
-        /// Copies out_len bytes from the native buffer into a managed array. Callers receive only
-        /// the managed copy.
+        /// Copies out_len bytes from the native buffer into a managed array and frees the native
+        /// buffer. Callers receive only the managed copy.
         /// </summary>
         public byte[] MakeCertificateRequest(String containerName, String csrData)
         {
@@ -95,21 +95,23 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             // Copy memory to byte array
             byte[] csrDer = new byte[out_len];
             Marshal.Copy(out_buf, csrDer, 0, out_len);
+            FreeBuffer(out_buf);
 
             return csrDer;
         }
 
 
         /// <summary>
-        /// The password is ASCII-encoded here, matching the encoding CryptoPro4 uses for generation
-        /// and signing. A nonzero native result means the password matched.
+        /// The password is Latin-1-encoded here, which gives back its own bytes, matching the
+        /// encoding CryptoPro4 uses for generation and signing. A nonzero native result means the
+        /// password matched.
         /// </summary>
         public bool CheckPassword(String containerName, MaskedBuffer mbKeyPassword)
         {
 
             String strPassword = mbKeyPassword.CopyText();
 
-            byte[] bPassword = Encoding.ASCII.GetBytes(strPassword + "\0");
+            byte[] bPassword = Encoding.GetEncoding("iso-8859-1").GetBytes(strPassword + "\0");
 
             return _checkPassword(containerName, bPassword) != 0;
         }
@@ -140,7 +142,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
 
         /// <summary>
         /// The signer certificate and the data go in with their lengths. The native signature
-        /// buffer is copied into a managed array of siglen bytes.
+        /// buffer is copied into a managed array of siglen bytes and freed.
         /// </summary>
         public byte[] SignData(String containerName, byte[] pass, byte[] cert, byte[] data)
         {
@@ -149,6 +151,7 @@ namespace GARDELIX.CryptoProviders.CryptoPro
             _signData(containerName, pass, cert, cert.Length, data, data.Length, out sign, out siglen);
             byte[] csig = new byte[siglen];
             Marshal.Copy(sign, csig, 0, siglen);
+            FreeBuffer(sign);
             return csig;
         }
 

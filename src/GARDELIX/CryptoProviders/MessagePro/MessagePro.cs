@@ -33,14 +33,14 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 Name = "Message-PRO 4"
             };
 
-            // Init checks the library signature against the current working directory, not the
-            // application path. Starting from another directory makes the constructor throw.
+            // Init checks the library signature in the application path, whatever the current
+            // working directory.
             dll = new Library();
-            dllLibraryPath = Directory.GetCurrentDirectory();
+            dllLibraryPath = Shared.GetAppPath();
             Init();
-            // The delegates are kept in static fields so the native library can still call them
-            // after the calls that register them return. Every new instance replaces them with
-            // delegates bound to itself.
+            // The delegates are kept in fields so the native library can still call them after
+            // the calls that register them return. Each instance registers its own, bound to
+            // itself.
             keysNewPasswordCallbackFun = new Library.KeysNewPasswordCallbackFun(KeysNewPasswordCallbackFun);
             keysPasswordCallbackFun = new Library.KeysPasswordCallbackFun(KeysPasswordCallbackFun);
         }
@@ -52,8 +52,8 @@ namespace GARDELIX.CryptoProviders.MessagePro
         private Library dll;
         private string dllLibraryPath;
 
-        private static Library.KeysNewPasswordCallbackFun keysNewPasswordCallbackFun;
-        private static Library.KeysPasswordCallbackFun keysPasswordCallbackFun;
+        private Library.KeysNewPasswordCallbackFun keysNewPasswordCallbackFun;
+        private Library.KeysPasswordCallbackFun keysPasswordCallbackFun;
         /// <summary>
         /// PSE files that PersistPSE moves, or deletes at the target when the source lacks them.
         /// </summary>
@@ -70,6 +70,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
         private const string strNewKeyFilename = "keyn.der";
         private const string strOldKeyFilename = "key.der";
         private const string strCertificateFilename = "cert.pem";
+        private const string strNewCertificateFilename = "certn.pem";
         private const string strCertificateRequestFilename = "req.pem";
         private MaskedBuffer newPassword = null;
         private MaskedBuffer currentPassword = null;
@@ -229,6 +230,11 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 finally
                 {
                     newPassword?.Dispose();
+                    // A new PSE that failed is not left behind in the temporary folder.
+                    if (bNewPSE && Directory.Exists(tempPSE))
+                    {
+                        Directory.Delete(tempPSE, true);
+                    }
                 }
             }
             finally
@@ -394,6 +400,7 @@ namespace GARDELIX.CryptoProviders.MessagePro
                                 context.lstCRLs.Add(crl);
                             }
                         }
+                        CAkey.Close();
                     }
                     else
                     {
@@ -474,8 +481,8 @@ namespace GARDELIX.CryptoProviders.MessagePro
         }
 
         /// <summary>
-        /// Installs an issued certificate. It is written as cert.pem, checked against the pending
-        /// keyn.der, and then keyn.der replaces key.der.
+        /// Installs an issued certificate. It is written as certn.pem and checked against the
+        /// pending keyn.der; only then keyn.der replaces key.der and the certificate cert.pem.
         /// </summary>
         public void StoreCertificate(CryptoContext context, byte[] certificate)
         {
@@ -486,19 +493,20 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 dll.PKCS7Init(strPSEPath);
 
                 string strCertificatePath = Path.Combine(strPSEPath, strCertificateFilename);
+                string strNewCertificatePath = Path.Combine(strPSEPath, strNewCertificateFilename);
 
-                File.WriteAllText(strCertificatePath, Utils.der2pem(certificate, "CERTIFICATE", 64));
+                File.WriteAllText(strNewCertificatePath, Utils.der2pem(certificate, "CERTIFICATE", 64));
 
                 currentPassword?.Dispose();
                 currentPassword = context.Password.Copy();
 
                 dll.SetKeysPasswordCallbackFun(keysPasswordCallbackFun);
                 
-                if (!dll.CertAndPSEPrivateKeyMatch(strCertificatePath, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename)))
+                if (!dll.CertAndPSEPrivateKeyMatch(strNewCertificatePath, strPSEPath, Path.Combine(strPSEPath, strNewKeyFilename)))
                 {
-                    // A mismatching certificate is removed so cert.pem never pairs with the wrong
+                    // A mismatching certificate is removed, and cert.pem stays with the active
                     // key.
-                    File.Delete(strCertificatePath);
+                    File.Delete(strNewCertificatePath);
                     throw new CryptoProviderException("Сертификат и закрытый ключ не подходят друг к другу");
                 }
 
@@ -510,16 +518,18 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 {
                 }
 
-                // Delete then move. If the move fails after the delete, neither key.der nor the
-                // swapped-in key is at key.der, and the error is swallowed.
-                try
+                // The pending key takes key.der's place in one step. A failure stops the install
+                // here, so key.der, cert.pem and the container stay as they were.
+                if (File.Exists(Path.Combine(strPSEPath, strOldKeyFilename)))
                 {
-                    File.Delete(Path.Combine(strPSEPath, strOldKeyFilename));
+                    File.Replace(Path.Combine(strPSEPath, strNewKeyFilename), Path.Combine(strPSEPath, strOldKeyFilename), null);
+                }
+                else
+                {
                     File.Move(Path.Combine(strPSEPath, strNewKeyFilename), Path.Combine(strPSEPath, strOldKeyFilename));
                 }
-                catch
-                {
-                }
+                File.Copy(strNewCertificatePath, strCertificatePath, true);
+                File.Delete(strNewCertificatePath);
 
                 context.Container.Request = null;
                 context.Container.Certificate = certificate;
@@ -677,14 +687,15 @@ namespace GARDELIX.CryptoProviders.MessagePro
                 CryptoContext context = new CryptoContext(newContainer);
 
 
-                // Finds the drive whose root starts the device path. A removable drive, or a path
-                // on no known drive, makes the container keep the removable drive letter as its
-                // location.
+                // Finds the drive whose root starts the device path. A removable drive, or a drive
+                // letter of no present drive, makes the container keep the removable drive letter
+                // as its location. Any other path, such as a network share, is copied like a fixed
+                // disk.
                 var driveInfo = Array.Find(DriveInfo.GetDrives(), info => associatedDevice.StartsWith(info.Name));
                 bool bNeedToChangeLocation = false;
                 if (associatedDevice.Length > 0)
                 {
-                    if (driveInfo == null || driveInfo.DriveType == DriveType.Removable)
+                    if (driveInfo == null ? Regex.IsMatch(associatedDevice, @"^[A-z]:") : driveInfo.DriveType == DriveType.Removable)
                     {
                         bNeedToChangeLocation = true;
                         newContainer.Location = associatedDevice;
