@@ -16,15 +16,15 @@ namespace GARDELIX
 
         public static string Get1CPath(string userId)
         {
-            using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
-            using (RegistryKey gardelixKey = hklm.OpenSubKey(GARDELIX_1C_REG_KEY))
+            using (RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
+            using (RegistryKey gardelixKey = hkcu.OpenSubKey(GARDELIX_1C_REG_KEY))
                 return (string)gardelixKey?.GetValue(userId);
         }
 
         public static string Set1CPath(string userId)
         {
-            using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
-            using (RegistryKey gardelixKey = hklm.CreateSubKey(GARDELIX_1C_REG_KEY))
+            using (RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
+            using (RegistryKey gardelixKey = hkcu.CreateSubKey(GARDELIX_1C_REG_KEY))
             {
                 string path = (string)gardelixKey?.GetValue(userId);
 

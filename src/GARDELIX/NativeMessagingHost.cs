@@ -136,8 +136,8 @@ namespace GARDELIX
                 headerRead += count;
             // The length prefix is read in machine byte order, which is little-endian on Windows,
             // matching Write.
-            int lLength = BitConverter.ToInt32(bytes, 0);
-            if (lLength < 0)
+            int length = BitConverter.ToInt32(bytes, 0);
+            if (length < 0)
                 return null;
 
             BinaryReader reader;
@@ -146,7 +146,7 @@ namespace GARDELIX
             using (var buffer = new MemoryStream())
             {
                 var chunk = new Byte[4096];
-                int remaining = lLength;
+                int remaining = length;
                 while (remaining > 0)
                 {
                     int read = reader.Read(chunk, 0, Math.Min(chunk.Length, remaining));
@@ -162,8 +162,7 @@ namespace GARDELIX
             {
                 string message = Encoding.UTF8.GetString(bytes);
 
-                JObject input_json = (JObject)JsonConvert.DeserializeObject(message);
-                return input_json;
+                return (JObject)JsonConvert.DeserializeObject(message);
             }
             catch (Exception)
             {

@@ -193,14 +193,14 @@ namespace GARDELIX {
             }
 
             if ((allNetworkInterfaces != null) && (allNetworkInterfaces.Length > 0)) {
-                foreach (NetworkInterface description in allNetworkInterfaces) {
-                    UnicastIPAddressInformationCollection unicasts = description.GetIPProperties().UnicastAddresses;
+                foreach (NetworkInterface networkInterface in allNetworkInterfaces) {
+                    UnicastIPAddressInformationCollection unicasts = networkInterface.GetIPProperties().UnicastAddresses;
                     if ((unicasts != null) && (unicasts.Count > 0)) {
                         for (int i = 0; i < unicasts.Count; i++) {
                             // The first interface holding the local IP wins; if none does, null is
                             // returned.
                             if (unicasts[i].Address.Equals(local)) {
-                                return description.GetPhysicalAddress();
+                                return networkInterface.GetPhysicalAddress();
                             }
                         }
                     }

@@ -104,11 +104,11 @@ namespace GARDELIX.CryptoProviders
                     {
                         using (var ItemKey = ItemsKey.OpenSubKey(key))
                         {
-                            CryptoProviderType CryptoProviderType;
+                            CryptoProviderType type;
                             // Entries with an unparsable type, or a type whose provider failed to
                             // start, are skipped but left in the registry.
-                            if (Enum.TryParse((string)ItemKey.GetValue("CryptoProviderType"), ignoreCase: true, result: out CryptoProviderType) &&
-                               CryptoRegistry.CryptoProviders.ContainsKey(CryptoProviderType))
+                            if (Enum.TryParse((string)ItemKey.GetValue("CryptoProviderType"), ignoreCase: true, result: out type) &&
+                               CryptoRegistry.CryptoProviders.ContainsKey(type))
                             {
                                 // Certificate and Request are assigned after KeyId and RequestId,
                                 // so the fingerprints computed from the bytes replace the stored
@@ -117,7 +117,7 @@ namespace GARDELIX.CryptoProviders
                                 var container = new CryptoContainer()
                                 {
                                     Id = key,
-                                    Type = CryptoProviderType,
+                                    Type = type,
                                     Serial = (string)ItemKey.GetValue("Serial"),
                                     Slot = (int)ItemKey.GetValue("Slot"),
                                     UserId = (string)ItemKey.GetValue("UserId"),

@@ -30,8 +30,8 @@ namespace GARDELIX.SessionMethods
                 // gives "Ivanov Ivan".
                 UserName = (LName.Trim() + " " + FName.Trim() + " " + MName.Trim()).Trim();
             }
-            string CSRData = getString("GARDELIX_CSR_DATA", true);
-            String csrData = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(CSRData));
+            string base64CSRData = getString("GARDELIX_CSR_DATA", true);
+            String csrData = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64CSRData));
             CryptoProviderType cryptoProviderType;
             {
                 var type = getString("cryptoProvider", true);

@@ -70,15 +70,15 @@ namespace GARDELIX.SessionMethods
         /// </summary>
         private KeyInstance ImportOldKey()
         {
-            String Path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            String appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string[] Banks = new string[] { "", "ralvovio", "galrivan", "bellalor", "welrozo", "ixnobex", "jalritia", "eldavan" };
             string InitialDirectory = null;
             // Every entry is checked and the last existing folder wins. The empty entry tests the
             // ApplicationData folder itself.
             foreach (string BankPath in Banks)
             {
-                if (System.IO.Directory.Exists(System.IO.Path.Combine(Path, BankPath, "gardelix", "keys")))
-                    InitialDirectory = System.IO.Path.Combine(Path, BankPath, "gardelix", "keys");
+                if (System.IO.Directory.Exists(System.IO.Path.Combine(appDataPath, BankPath, "gardelix", "keys")))
+                    InitialDirectory = System.IO.Path.Combine(appDataPath, BankPath, "gardelix", "keys");
             }
 
             string ExistingKey = Forms.UI.BrowseForFolder(InitialDirectory, "Импорт ключа ЭП", "Выберите или укажите каталог, в котором находится существующий ключ ЭП");

@@ -19,9 +19,9 @@ namespace GARDELIX.SessionMethods
 
             // The DN text is spliced into JSON as array contents, so it must already consist of
             // valid JSON elements.
-            JObject R = JsonConvert.DeserializeObject<JObject>("{DN:[" + parser.DN + "]}");
-            R.Add("KEY_ID", session.activeKey.Container.KeyId);
-            return R;
+            JObject result = JsonConvert.DeserializeObject<JObject>("{DN:[" + parser.DN + "]}");
+            result.Add("KEY_ID", session.activeKey.Container.KeyId);
+            return result;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace GARDELIX.SessionMethods
             // A missing token or isccdef field makes this throw, which is reported as
             // INTERNAL_ERROR.
             String sessionToken = data["token"].Value<String>();
-            String Host = data["isccdef"].Value<String>();
+            String config = data["isccdef"].Value<String>();
             
             bool checked_signature = false;
             try
@@ -40,7 +40,7 @@ namespace GARDELIX.SessionMethods
                 throw new GARDELIXException("Ошибка установления сессии");
             }
 
-            session.OpenSession(Host);
+            session.OpenSession(config);
             return new JObject();
         }
     }

@@ -11,10 +11,10 @@ namespace GARDELIX.SessionMethods
     {
         public override JToken doProcessMessage()
         {
-            var GARDELIX_PATH = Integrate1C.Set1CPath(this.UserId);
+            var path = Integrate1C.Set1CPath(this.UserId);
             var responseObj = new JObject();
-            if (GARDELIX_PATH != null) {
-                responseObj.Add("PATH", GARDELIX_PATH);
+            if (path != null) {
+                responseObj.Add("PATH", path);
             } else {
                 throw new GARDELIXException("Пользователь отказался от выбора каталога");
             }

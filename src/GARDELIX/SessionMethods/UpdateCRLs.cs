@@ -63,17 +63,17 @@ namespace GARDELIX.SessionMethods
 
                 // Each entry is a one-property object: the name is the registry value prefix, the
                 // value a base64 PEM CRL.
-                var crl_station = (ca as JObject).Properties().First();
-                var encoded_crl = Convert.FromBase64String(crl_station.Value.ToString());
+                var crl_pair = (ca as JObject).Properties().First();
+                var encoded_crl = Convert.FromBase64String(crl_pair.Value.ToString());
                 // Empty content keeps the stored list unchanged.
                 if (encoded_crl.Length == 0) continue;
                 
-                machineRegistryKey.SetValue(crl_station.Name + ".crl", encoded_crl);
+                machineRegistryKey.SetValue(crl_pair.Name + ".crl", encoded_crl);
                 var der_crl = Utils.pem2der(System.Text.Encoding.ASCII.GetString(encoded_crl), "X509 CRL");
                 var sha1hash = sha1.ComputeHash(der_crl);
                 // The hash is stored as text so UpdateCAs can compare it with the server's hash
                 // and ask only for changed lists.
-                machineRegistryKey.SetValue(crl_station.Name + ".crl.sha1", Utils.ByteArrayToString(sha1hash));
+                machineRegistryKey.SetValue(crl_pair.Name + ".crl.sha1", Utils.ByteArrayToString(sha1hash));
             }
 
             foreach (var crl_zip_pair in CRLs_zip)
