@@ -107,31 +107,31 @@ namespace GARDELIX.Forms
             // Freed as soon as the dialog returns.
             IntPtr lParam = Marshal.StringToHGlobalUni(this.initialDir);
 
-            WindowsAPI.BROWSEINFO x = new WindowsAPI.BROWSEINFO();
-            x.hwndOwner = IntPtr.Zero;
-            x.pidlRoot = pidlRoot;
-            x.pszDisplayName = IntPtr.Zero;
-            x.lpszTitle = strText;
-            x.ulFlags = 0x00000001 | 0x00000040 | 0x00000010;// BIF_RETURNONLYFSDIRS | BIF_NEWDIALOGSTYLE | BIF_EDITBOX;
-            x.lpfn = BrowseCallbackProc;
-            x.lParam = lParam;
-            x.iImage = 0;
+            WindowsAPI.BROWSEINFO browseInfo = new WindowsAPI.BROWSEINFO();
+            browseInfo.hwndOwner = IntPtr.Zero;
+            browseInfo.pidlRoot = pidlRoot;
+            browseInfo.pszDisplayName = IntPtr.Zero;
+            browseInfo.lpszTitle = strText;
+            browseInfo.ulFlags = 0x00000001 | 0x00000040 | 0x00000010;// BIF_RETURNONLYFSDIRS | BIF_NEWDIALOGSTYLE | BIF_EDITBOX;
+            browseInfo.lpfn = BrowseCallbackProc;
+            browseInfo.lParam = lParam;
+            browseInfo.iImage = 0;
 
-            IntPtr hwndDlg;
-            // The return value is an item id list (PIDL), not a window handle. Zero means the
-            // dialog was cancelled.
-            hwndDlg = WindowsAPI.SHBrowseForFolderW(ref x);
+            IntPtr pidl;
+            // The return value is the item id list of the chosen folder. Zero means the dialog was
+            // cancelled.
+            pidl = WindowsAPI.SHBrowseForFolderW(ref browseInfo);
             Marshal.FreeHGlobal(lParam);
             WindowsAPI.CoTaskMemFree(pidlRoot);
             // The icon is kept until the dialog is closed, since the window uses its handle.
             icon.Dispose();
 
-            if (hwndDlg != IntPtr.Zero)
+            if (pidl != IntPtr.Zero)
             {
                 // MAX_PATH is 260, the buffer size SHGetPathFromIDListW expects.
                 StringBuilder str = new StringBuilder(MAX_PATH);
-                WindowsAPI.SHGetPathFromIDListW(hwndDlg, str);
-                WindowsAPI.CoTaskMemFree(hwndDlg);
+                WindowsAPI.SHGetPathFromIDListW(pidl, str);
+                WindowsAPI.CoTaskMemFree(pidl);
                 selectedPath = str.ToString();
                 return DialogResult.OK;
             }

@@ -18,7 +18,7 @@ namespace GARDELIX.Passwords
     public class MaskedBuffer : IDisposable
     {
         private static readonly int PAD_SIZE = 256;
-        static RandomNumberGenerator r = RandomNumberGenerator.Create();
+        static RandomNumberGenerator random = RandomNumberGenerator.Create();
         IntPtr data = IntPtr.Zero;
         /// <summary>
         /// Capacity is always a multiple of 256 and is shared by data and pad.
@@ -31,7 +31,7 @@ namespace GARDELIX.Passwords
         private static void FillRandom(IntPtr where, int size)
         {
             byte[] buf = new byte[size];
-            r.GetBytes(buf);
+            random.GetBytes(buf);
             for (int i = 0; i < size; i++)
             {
                 Marshal.WriteByte(where, i, buf[i]);
@@ -222,7 +222,7 @@ namespace GARDELIX.Passwords
                 try
                 {
                     byte[] buf = new byte[count];
-                    r.GetBytes(buf);
+                    random.GetBytes(buf);
                     for (int i = 0; i < count; i++)
                     {
                         // The removed tail bytes are overwritten with random values.
@@ -330,7 +330,7 @@ namespace GARDELIX.Passwords
         public static MaskedBuffer CaptureClipboard()
         {
             IntPtr ptr = IntPtr.Zero;
-            MaskedBuffer p = null;
+            MaskedBuffer buffer = null;
             // Returns null if the clipboard cannot be opened or holds no text. The CF_TEXT bytes
             // are overwritten with random data in place after capture.
             if (GARDELIX.Forms.WindowsAPI.OpenClipboard(IntPtr.Zero))
@@ -341,14 +341,14 @@ namespace GARDELIX.Passwords
                     if (ptr != IntPtr.Zero)
                     {
                         IntPtr lptr = GARDELIX.Forms.WindowsAPI.GlobalLock(ptr);
-                        p = new MaskedBuffer(lptr);
-                        FillRandom(lptr, p.dataLength);
+                        buffer = new MaskedBuffer(lptr);
+                        FillRandom(lptr, buffer.dataLength);
                         GARDELIX.Forms.WindowsAPI.GlobalUnlock(ptr);
                     }
                 }
                 GARDELIX.Forms.WindowsAPI.CloseClipboard();
             }
-            return p;
+            return buffer;
         }
 
         /// <summary>

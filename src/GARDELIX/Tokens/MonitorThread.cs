@@ -72,13 +72,13 @@ namespace GARDELIX.Tokens {
         /// <param name="data">Параметр функции потока: передается ссылка на объект монитора</param>
         private static void ThreadFunc(object data) {
             Thread.CurrentThread.Name = string.Format("MonitorThread-{0}", Thread.CurrentThread.ManagedThreadId);
-            MonitorThread thread = (MonitorThread)data;
+            MonitorThread monitor = (MonitorThread)data;
 
             // Запрашиваем состояние USB-устройств.
-            thread.ProcessUSBWatch();
+            monitor.ProcessUSBWatch();
 
             // Поток запущен и работает.
-            thread.ready = true;
+            monitor.ready = true;
 
             // Таймер для повторной проверки.
             Stopwatch sw = new Stopwatch();
@@ -89,7 +89,7 @@ namespace GARDELIX.Tokens {
                 Event queueEvent = null;
                 // The 100 ms timeout lets the loop fall through to the periodic USB check when no
                 // events arrive.
-                if (thread.queue.TryTake(out queueEvent, 100)) {
+                if (monitor.queue.TryTake(out queueEvent, 100)) {
                     EventType type = queueEvent.Kind;
                     switch (type) {
                         case EventType.EVENT_STOP:
@@ -97,15 +97,15 @@ namespace GARDELIX.Tokens {
                             break;
 
                         case EventType.EVENT_DEVICE:
-                            List<string> result = thread.GetDevices();
+                            List<string> result = monitor.GetDevices();
                             queueEvent.Result = result;
                             break;
                     }
                     
                 } else {
                     // Раз в полсекунды проверяем состояние USB-устройств.
-                    if (sw.IsRunning && (sw.ElapsedMilliseconds > 500) && (thread.usbEvent != null)) {
-                        thread.ProcessUSBWatch();
+                    if (sw.IsRunning && (sw.ElapsedMilliseconds > 500) && (monitor.usbEvent != null)) {
+                        monitor.ProcessUSBWatch();
                         sw.Restart();
                     }
                 }

@@ -79,9 +79,9 @@ namespace GARDELIX.Tokens {
         private static byte[] Decompress(byte[] input) {
             // Raw deflate data with no gzip or zlib header; Compress must write the same format.
             MemoryStream output = new MemoryStream();
-            using (MemoryStream outputZip = new MemoryStream(input)) {
-                using (DeflateStream inputZip = new DeflateStream(outputZip, CompressionMode.Decompress)) {
-                    inputZip.CopyTo(output);
+            using (MemoryStream compressed = new MemoryStream(input)) {
+                using (DeflateStream deflate = new DeflateStream(compressed, CompressionMode.Decompress)) {
+                    deflate.CopyTo(output);
                 }
             }
             output.Position = 0;
@@ -89,13 +89,13 @@ namespace GARDELIX.Tokens {
         }
 
         private static byte[] Compress(byte[] input) {
-            using (var compressIntoMs = new MemoryStream()) {
-                using (var gzs = new DeflateStream(compressIntoMs, CompressionMode.Compress)) {
-                    new MemoryStream(input).CopyTo(gzs);
+            using (var output = new MemoryStream()) {
+                using (var deflate = new DeflateStream(output, CompressionMode.Compress)) {
+                    new MemoryStream(input).CopyTo(deflate);
                     // The deflate stream must be closed before ToArray so that the final block is
                     // flushed into the buffer.
-                    gzs.Close();
-                    return compressIntoMs.ToArray();
+                    deflate.Close();
+                    return output.ToArray();
                 }
             }
         }
@@ -216,12 +216,12 @@ namespace GARDELIX.Tokens {
             SHA1Managed sha1 = new SHA1Managed();
             // KeyId is the uppercase hex SHA-1 of the certificate bytes, 40 characters with no
             // separators.
-            byte[] spot = sha1.ComputeHash(certificate);
+            byte[] hash = sha1.ComputeHash(certificate);
 
             // Throws NullReferenceException if userId has no metadata.
             KeyMetadata meta = GetKeyMetadata(userId);
             // Сертификат записан, запрос можно удалить
-            meta.KeyId = BitConverter.ToString(spot).Replace("-", ""); ;
+            meta.KeyId = BitConverter.ToString(hash).Replace("-", "");
             meta.Certificate = Convert.ToBase64String(certificate);
             meta.Request = null;
             meta.RequestId = null;

@@ -333,9 +333,9 @@ namespace GARDELIX.CryptoProviders.Common
                                         // The first call returns the character count, including
                                         // the terminator. It is doubled to get the byte size of
                                         // the UTF-16 buffer, so 6 characters need 12 bytes.
-                                        uint y = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, IntPtr.Zero, 0);
-                                        IntPtr ptr = Marshal.AllocHGlobal((int)(y * 2));
-                                        y = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, ptr, y);
+                                        uint length = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, IntPtr.Zero, 0);
+                                        IntPtr ptr = Marshal.AllocHGlobal((int)(length * 2));
+                                        length = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, ptr, length);
                                         value = Marshal.PtrToStringUni(ptr);
                                         Marshal.FreeHGlobal(ptr);
                                     }
