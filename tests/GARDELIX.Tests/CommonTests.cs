@@ -49,8 +49,8 @@ namespace GARDELIX.Tests
             Assert.Equal(Samples.CertificateId, Utils.Fingerprint(certificate));
             Assert.Equal(Samples.RequestId, Utils.Fingerprint(Utils.Base64Decode(Samples.Request)));
             Assert.Null(Utils.Base64Decode(null));
-            Assert.Equal("01...89", Utils.TruncateSting("0123456789", 2, 2));
-            Assert.Null(Utils.TruncateSting(null, 2, 2));
+            Assert.Equal("01...89", Utils.TruncateString("0123456789", 2, 2));
+            Assert.Null(Utils.TruncateString(null, 2, 2));
         }
 
         [Fact]

@@ -300,17 +300,17 @@ namespace GARDELIX.CryptoProviders
         public override string ToString()
         {
             var s = new StringBuilder();
-            // Key, request and certificate are shortened by TruncateSting so the full values do
+            // Key, request and certificate are shortened by TruncateString so the full values do
             // not appear in logs.
             s.AppendFormat("[id={0}, tp={1}, sr={2}, sl={3}, ", Id, Type, Serial, Slot);
             s.Append("loc=" + Location + ", "
             + "uid=" + UserId + ", "
             + "u=" + UserName +", "
             + "o=" + Organization + " "
-            + "kid=" + Utils.TruncateSting(KeyId,4,4) + ", "
-            + "rid=" + Utils.TruncateSting(RequestId, 4, 4) + ", "
-            + "r=" + Utils.TruncateSting(Request != null ? Convert.ToBase64String(Request) : null, 4, 4) + ""
-            + "c=" + Utils.TruncateSting(Certificate != null ? Convert.ToBase64String(Certificate) : null, 4, 4) + ""
+            + "kid=" + Utils.TruncateString(KeyId,4,4) + ", "
+            + "rid=" + Utils.TruncateString(RequestId, 4, 4) + ", "
+            + "r=" + Utils.TruncateString(Request != null ? Convert.ToBase64String(Request) : null, 4, 4) + ""
+            + "c=" + Utils.TruncateString(Certificate != null ? Convert.ToBase64String(Certificate) : null, 4, 4) + ""
             + "]");
             return s.ToString();
         }

@@ -89,7 +89,7 @@ namespace GARDELIX.CryptoProviders.Common
         /// Keeps head characters and tail characters around "...", so "0123456789" with 2 and 2
         /// gives "01...89". Null stays null.
         /// </summary>
-        public static string TruncateSting(string s, int head, int tail)
+        public static string TruncateString(string s, int head, int tail)
         {
             if (s == null || s.Length <= head + tail)
             {
