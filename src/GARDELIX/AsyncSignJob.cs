@@ -70,7 +70,7 @@ namespace GARDELIX
 
                     if (UI.ShowPreview(dataToSign) != null)
                     {
-                        CancelSign(batch, "Пользователь отказался от подписания документа");
+                        CancelSign(batch, Shared.STR_USER_REFUSED_TO_SIGN);
                         return;
                     }
 
@@ -124,10 +124,10 @@ namespace GARDELIX
             string resultCode = "100";
             switch (reason)
             {
-                case "Тайм-аут ожидания действий пользователя":
+                case Shared.STR_USER_TIMEOUT:
                     resultCode = "1";
                     break;
-                case "Пользователь отказался от подписания документа":
+                case Shared.STR_USER_REFUSED_TO_SIGN:
                     resultCode = "2";
                     break;
             }

@@ -139,7 +139,7 @@ namespace GARDELIX {
                     jo.Add("notAfter", Certificate?.NotAfter);
                 }
 
-                if (Container.UserName == "Неизвестный ключ")
+                if (Container.UserName == Shared.STR_METADATA_IMPORT_REQUIRED)
                     jo.Add("importRequired", true);
 
                 return jo;

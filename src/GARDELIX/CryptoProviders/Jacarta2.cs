@@ -209,7 +209,7 @@ namespace GARDELIX.CryptoProviders
         {
             // Проверка версии драйвера.
 
-            IntPtr module = NativeMethods.LoadLibrary("jcPKCS11-2.dll");
+            IntPtr module = NativeMethods.LoadLibrary(Shared.DLL_JACARTA2);
             // LoadLibrary returns zero when the driver DLL cannot be found or loaded.
             if (module == IntPtr.Zero)
             {

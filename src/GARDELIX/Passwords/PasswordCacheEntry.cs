@@ -22,9 +22,9 @@ namespace GARDELIX.Passwords
                     return null;
                 else
                 {
-                    // 30 × 60 × 1000 = 1,800,000 ms. Expiry is checked lazily, only when the
+                    // Thirty minutes, in milliseconds. Expiry is checked lazily, only when the
                     // password is read.
-                    if (timer.ElapsedMilliseconds > 30 * 60 * 1000)
+                    if (timer.ElapsedMilliseconds > Shared.GARDELIX_PASSWORD_CACHE_TIMEOUT)
                     {
                         timer.Stop();
                         if (password != null)

@@ -13,7 +13,7 @@ namespace GARDELIX.CryptoProviders.PKCS11Tokens
     internal class Jacarta2PKCS11 :PKCS11Token
     {
 
-        public Jacarta2PKCS11() : base("jcPKCS11-2.dll") { }
+        public Jacarta2PKCS11() : base(Shared.DLL_JACARTA2) { }
 
         /// <summary>
         /// Looks in the cached map first. On a miss it re-enumerates once and returns null if the
