@@ -38,8 +38,8 @@ namespace GARDELIX.CryptoProviders
             // Buffer of 16320 characters (255*16*4); longer values are cut off by
             // GetPrivateProfileString.
             StringBuilder temp = new StringBuilder(255*16*4);
-            int i = GetPrivateProfileString(Section, Key, "", temp,
-                                            255 * 16 * 4, this.path);
+            GetPrivateProfileString(Section, Key, "", temp,
+                                    255 * 16 * 4, this.path);
             // A missing key yields the empty default, indistinguishable from an empty value.
             return temp.ToString();
         }

@@ -286,8 +286,7 @@ namespace GARDELIX.CryptoProviders
 
             // attributes stays empty, so the request carries only the extensions and the subject
             // name.
-            var csr = Token.CreateCSR(context.CertificateRequestData.distinguishedName, attributes, extensions);
-            return csr;
+            return Token.CreateCSR(context.CertificateRequestData.distinguishedName, attributes, extensions);
         }
 
         /// <summary>

@@ -270,8 +270,7 @@ namespace GARDELIX.CryptoProviders
             // Extension: {1.2.643.100.111} Subject Sign Tool
             extensions.Add("1.2.643.100.111", "ASN1:UTF8String:СКЗИ \\\"Рутокен ЭЦП 2.0\\\"");
 
-            var csr = Token.CreateCSR(context.CertificateRequestData.distinguishedName, attributes, extensions);
-            return csr;
+            return Token.CreateCSR(context.CertificateRequestData.distinguishedName, attributes, extensions);
         }
 
         /// <summary>

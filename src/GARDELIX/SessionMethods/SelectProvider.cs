@@ -24,9 +24,8 @@ namespace GARDELIX.SessionMethods
             var response = new JObject();
             // If no alias maps to the chosen type, FirstOrDefault gives a default pair and
             // cryptoProvider is sent as null.
-            var p = CryptoRegistry.Aliases.FirstOrDefault(alias => (alias.Value == cryptoProviderType));
-            var type = p.Key;
-            response.Add("cryptoProvider", type);
+            var pair = CryptoRegistry.Aliases.FirstOrDefault(alias => (alias.Value == cryptoProviderType));
+            response.Add("cryptoProvider", pair.Key);
             return response;
         }
     }

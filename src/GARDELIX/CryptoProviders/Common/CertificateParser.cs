@@ -335,7 +335,7 @@ namespace GARDELIX.CryptoProviders.Common
                                         // the UTF-16 buffer, so 6 characters need 12 bytes.
                                         uint length = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, IntPtr.Zero, 0);
                                         IntPtr ptr = Marshal.AllocHGlobal((int)(length * 2));
-                                        length = CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, ptr, length);
+                                        CertRDNValueToStr(rdnAttr.dwValueType, ref rdnAttr.Value, ptr, length);
                                         value = Marshal.PtrToStringUni(ptr);
                                         Marshal.FreeHGlobal(ptr);
                                     }

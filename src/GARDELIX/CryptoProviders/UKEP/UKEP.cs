@@ -145,7 +145,7 @@ namespace GARDELIX.CryptoProviders.UKEP
             // Each container name is read with two calls: first to get the size, then to fill the
             // buffer. CRYPT_FIRST restarts enumeration, and CRYPT_NEXT (set at the loop end)
             // advances it.
-            while (API.CryptGetProvParam(hProv, (uint)API.PP_ENUMCONTAINERS, IntPtr.Zero, ref dwData, dwFlags))
+            while (API.CryptGetProvParam(hProv, API.PP_ENUMCONTAINERS, IntPtr.Zero, ref dwData, dwFlags))
             {
                 if (dwData == 0)
                     break;
@@ -153,7 +153,7 @@ namespace GARDELIX.CryptoProviders.UKEP
                 string strName = null;
                 // The continue skips the CRYPT_NEXT assignment at the bottom, so dwFlags stays as
                 // it was for the next call.
-                if (!API.CryptGetProvParam(hProv, (uint)API.PP_ENUMCONTAINERS, ptr, ref dwData, dwFlags))
+                if (!API.CryptGetProvParam(hProv, API.PP_ENUMCONTAINERS, ptr, ref dwData, dwFlags))
                 {
                     Marshal.FreeHGlobal(ptr);
                     continue;
@@ -164,7 +164,7 @@ namespace GARDELIX.CryptoProviders.UKEP
                 IntPtr hKey;
                 // Only the AT_KEYEXCHANGE key is examined. Containers whose key can't be opened
                 // are skipped silently. The key and the context are released after each container.
-                if (API.CryptAcquireContext(out hProv2, strName, "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", API.PROV_GOST_2001_DH, 0) && API.CryptGetUserKey(hProv2, (uint)API.AT_KEYEXCHANGE, out hKey))
+                if (API.CryptAcquireContext(out hProv2, strName, "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider", API.PROV_GOST_2001_DH, 0) && API.CryptGetUserKey(hProv2, API.AT_KEYEXCHANGE, out hKey))
                 {
                     dwData = 0;
                     // Two-call pattern again: query the certificate blob size, then fetch it into
